@@ -1,0 +1,473 @@
+using log4net;
+using Microsoft.Win32;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Security.AccessControl;
+using System.Security.Principal;
+
+namespace Velnera.Utils
+{
+    public abstract class RepairInstall : IDisposable
+    {
+        #region  INSTALLPATH
+
+        /// <summary>
+        /// 返回启动程序路径，最后不带“\”
+        /// </summary>
+        internal static string InstallPath
+        {
+            get
+            {
+                if (string.IsNullOrEmpty(_installPath))
+                {
+                    string installpath = Assembly.GetExecutingAssembly().Location;
+                    if (string.IsNullOrEmpty(installpath))
+                    {
+                        installpath = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
+                    }
+                    else
+                    {
+                        installpath = Path.GetDirectoryName(installpath);
+                    }
+
+                    _installPath = installpath;
+                }
+
+                return _installPath;
+            }
+        }
+
+        private static string _installPath = "";
+
+        #endregion
+
+        #region IDisposable 成员
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
+        /// 释放内存
+        /// </summary>
+        /// <param name="disposing"></param>
+        protected virtual void Dispose(bool disposing)
+        {
+        }
+
+        #endregion
+
+
+        #region 补全环境
+
+        /// <summary>
+        /// 补全环境
+        /// </summary>
+        /// <returns>异常，返回为false</returns>
+        public abstract bool Install();
+
+
+        /// <summary>
+        /// 卸载补全环境
+        /// </summary>
+        /// <returns></returns>
+        public abstract bool UnInstall();
+
+        #endregion
+
+        #region 每次启动前的修复
+
+        /// <summary>
+        /// 启动前修复
+        /// </summary>
+        /// <returns></returns>
+        public virtual bool Repair4Start()
+        {
+            return true;
+        }
+
+        /// <summary>
+        /// 手动调用修复功能
+        /// </summary>
+        /// <returns></returns>
+        public virtual bool ManualRepair(string excelExePath, string excelVersion)
+        {
+            return true;
+        }
+
+        /// <summary>
+        /// 判断是否win7或以上系统
+        /// </summary>
+        public bool IsWin7System
+        {
+            get { return Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6; }
+        }
+
+
+        /// <summary>
+        /// 针对XP系统修改环境变量
+        /// </summary>
+        public void ChangeEvn4Xp()
+        {
+            try
+            {
+                if (!IsWin7System)
+                {
+
+                    //修改系统程序列表，采用xp版本niu程序启动
+                    string tmpRPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "velnera.base.NetDimension.NanUI.XP.dll");
+
+                    string rPath2 = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "velnera.base.NetDimension.NanUI.dll");
+
+                    if (File.Exists(tmpRPath))
+                    {
+                        if (File.Exists(rPath2))
+                        {
+                            File.Delete(rPath2);
+                        }
+
+                        File.Move(tmpRPath, rPath2);
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        /// <summary>
+        /// 实现向前兼容功能
+        /// </summary>
+        public void CompatibilityOldStart()
+        {
+            try
+            {
+                //检查ExWinner.exe并复制文件ExWinner.exe到ExaWinner.exe
+                string newPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "ExWinner.exe");
+
+                string strPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "velnera.ExWinner.exe");
+
+                if (!File.Exists(strPath))
+                {
+                    return;
+                }
+
+                if (!File.Exists(newPath))
+                {
+                    File.Copy(strPath, newPath);
+                    return;
+                }
+
+                FileVersionInfo info1 = FileVersionInfo.GetVersionInfo(newPath);
+                FileVersionInfo info2 = FileVersionInfo.GetVersionInfo(strPath);
+
+                if (info1.ProductVersion != info2.ProductVersion)
+                {
+                    File.Copy(strPath, newPath, true);
+                }
+            }
+            catch (Exception)
+            {
+
+            }
+        }
+        #endregion
+
+        /// <summary>
+        /// 禁用高分辨率
+        /// </summary>
+        public static void DisableHeighDpi()
+        {
+            try
+            {
+                RegistryKey localMachine = Registry.CurrentUser;
+                RegistryKey localMachineKey = localMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.WriteKey);
+
+                if (localMachineKey == null)
+                {
+                    localMachineKey = localMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers");
+                }
+
+                if (localMachineKey == null)
+                {
+                    Registry.CurrentUser.Close();
+                    return;
+                }
+
+
+                string basePath = Path.Combine(InstallPath, "velnera.base.BrowserSubprocess.exe");
+
+                string basePath64 = Path.Combine(InstallPath, "velnera.base.BrowserSubprocess64.exe");
+
+                string tmpPath = Path.Combine(InstallPath, "DwgGrillTool", "velnera.base.BrowserSubprocess.exe");
+
+                string value2 = "HIGHDPIAWARE";
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >= 2)
+                {
+                    value2 = "~ HIGHDPIAWARE";
+                }
+
+                if (File.Exists(basePath))
+                {
+                    localMachineKey.SetValue(basePath, value2);
+                }
+
+                if (File.Exists(basePath64))
+                {
+                    localMachineKey.SetValue(basePath64, value2);
+                }
+
+                if (File.Exists(tmpPath))
+                {
+                    localMachineKey.SetValue(tmpPath, value2);
+                }
+                localMachineKey.Close();
+                localMachineKey.Dispose();
+                RegistryKey localMachine2 = Registry.LocalMachine;
+                localMachine2.Close();
+            }
+            catch (Exception)
+            {
+
+            }
+        }
+
+        /// <summary>
+        /// 删除禁用高分辨率
+        /// </summary>
+        public static void DelDisableHeighDpi()
+        {
+            try
+            {
+                RegistryKey localMachine = Registry.CurrentUser;
+                RegistryKey localMachineKey = localMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.WriteKey);
+
+                if (localMachineKey == null)
+                {
+                    Registry.CurrentUser.Close();
+                    return;
+                }
+
+
+                string basePath = Path.Combine(InstallPath, "velnera.base.BrowserSubprocess.exe");
+
+                string basePath64 = Path.Combine(InstallPath, "velnera.base.BrowserSubprocess64.exe");
+
+                string tmpPath = Path.Combine(InstallPath, "DwgGrillTool", "velnera.base.BrowserSubprocess.exe");
+
+
+                localMachineKey.DeleteValue(basePath, false);
+                localMachineKey.DeleteValue(basePath64, false);
+                localMachineKey.DeleteValue(tmpPath, false);
+
+                localMachineKey.Close();
+                localMachineKey.Dispose();
+                RegistryKey localMachine2 = Registry.LocalMachine;
+                localMachine2.Close();
+            }
+            catch (Exception)
+            {
+
+            }
+        }
+
+        public static void AddReg4Dwg()
+        {
+            try
+            {
+                string objectName = @"MIME";
+
+                RegistryKey rKey = Registry.ClassesRoot.OpenSubKey(objectName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+                if (rKey == null)
+                {
+                    rKey = Registry.ClassesRoot.CreateSubKey(objectName);
+                }
+                rKey.Close();
+
+                objectName = @"MIME\Database";
+                rKey = Registry.ClassesRoot.OpenSubKey(objectName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+                if (rKey == null)
+                {
+                    rKey = Registry.ClassesRoot.CreateSubKey(objectName);
+                }
+                rKey.Close();
+
+
+                objectName = @"MIME\Database\Content Type";
+                rKey = Registry.ClassesRoot.OpenSubKey(objectName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+                if (rKey == null)
+                {
+                    rKey = Registry.ClassesRoot.CreateSubKey(objectName);
+                }
+                rKey.Close();
+
+
+                objectName = @"MIME\Database\Content Type\application/x-autocad";
+                rKey = Registry.ClassesRoot.OpenSubKey(objectName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+                if (rKey == null)
+                {
+                    rKey = Registry.ClassesRoot.CreateSubKey(objectName);
+                    rKey.SetValue("Extension", ".dwg");
+                }
+                else if (rKey.GetValue("Extension") == null || rKey.GetValue("Extension").ToString().ToLower() != ".dwg")
+                {
+                    rKey = Registry.ClassesRoot.OpenSubKey(objectName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.WriteKey);
+
+                    rKey.SetValue("Extension", ".dwg");
+                }
+                rKey.Close();
+            }
+            catch (Exception)
+            {
+
+            }
+        }
+
+        #region 写入INSTALLPATH
+
+        /// <summary>
+        /// 写入安装路径
+        /// </summary>
+        public void WriteInstallPath(string keyName, string description)
+        {
+            try
+            {
+                WriteInstallPath(Registry.CurrentUser, keyName, description);
+                WriteInstallPath(Registry.LocalMachine, keyName, description);
+
+                RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                WriteInstallPath(root, keyName, description);
+            }
+            catch (Exception)
+            {
+
+            }
+        }
+
+        /// <summary>
+        /// 写入安装路径
+        /// </summary>
+        /// <param name="root">写入到哪个地方</param>
+        private void WriteInstallPath(RegistryKey root, string keyName, string description)
+        {
+            if (root == null)
+                return;
+
+            string writeInstallPath = InstallPath.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar);
+
+            RegistryKey localMachine = root.OpenSubKey(@"SOFTWARE", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.WriteKey);
+            if (localMachine != null)
+            {
+                RegistryKey velneRa = localMachine.OpenSubKey("VelneRa", true);
+                if (velneRa == null)
+                {
+                    velneRa = localMachine.CreateSubKey("VelneRa", RegistryKeyPermissionCheck.ReadWriteSubTree);
+                }
+
+                RegistryKey key = velneRa.OpenSubKey(keyName, true);
+                if (key == null)
+                {
+                    key = velneRa.CreateSubKey(keyName, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                }
+
+                object value = key.GetValue("INSTALLPATH");
+                if (value != null)
+                {
+                    if (writeInstallPath.ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar) != value.ToString().Trim().ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar))
+                    {
+                        key.SetValue("Description", description);
+                        key.SetValue("INSTALLPATH", writeInstallPath);
+                    }
+                }
+                else
+                {
+                    key.SetValue("Description", description);
+                    key.SetValue("INSTALLPATH", writeInstallPath);
+                }
+
+                localMachine.Close();
+                localMachine.Dispose();
+            }
+
+            root.Close();
+        }
+
+        /// <summary>
+        /// 删除注册表 keyName
+        /// </summary>
+        /// <param name="keyName">keyName</param>
+        public void DeleteInstallPath(string keyName)
+        {
+            try
+            {
+                DeleteInstallPath(Registry.CurrentUser, keyName);
+                DeleteInstallPath(Registry.LocalMachine, keyName);
+
+                RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                DeleteInstallPath(root, keyName);
+            }
+            catch (Exception)
+            {
+
+            }
+        }
+
+        /// <summary>
+        /// 删除注册表 keyName
+        /// </summary>
+        /// <param name="root">位置</param>
+        /// <param name="keyName">KeyName</param>
+        private void DeleteInstallPath(RegistryKey root, string keyName)
+        {
+            if (root == null)
+                return;
+
+            RegistryKey localMachine = root.OpenSubKey(@"SOFTWARE", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.WriteKey);
+            if (localMachine != null)
+            {
+                RegistryKey velneRa = localMachine.OpenSubKey("VelneRa", true);
+                if (velneRa != null)
+                {
+                    velneRa.DeleteSubKeyTree(keyName, false);
+                }
+
+                localMachine.Close();
+                localMachine.Dispose();
+            }
+            root.Close();
+        }
+
+        #endregion
+
+        /// <summary>
+        /// 支持FIPS加密方式（用于在winAFIPS模式下程序获取md5得到原值）
+        /// </summary>
+        public static void EnableFips4GetMd5()
+        {
+            try
+            {
+                RegistryKey pregKey = Registry.LocalMachine;
+                RegistryKey regKey = pregKey.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Lsa\FipsAlgorithmPolicy", RegistryKeyPermissionCheck.ReadWriteSubTree);
+                if (regKey != null)
+                {
+                    object value = regKey.GetValue("Enabled");
+                    if (value == null || value.ToString() != "0")
+                    {
+                        regKey.SetValue("Enabled", 0);
+                    }
+                    regKey.Close();
+                    regKey.Dispose();
+                }
+                pregKey.Close();
+            }
+            catch (Exception)
+            {
+
+            }
+        }
+    }
+}
