@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Text;
-using Velnera.Json;
+using Newtonsoft.Json;
 using log4net;
 using ICSharpCode.SharpZipLib.BZip2;
 

@@ -29,7 +29,9 @@ namespace ValneRio.Model
 
         Crash,
 
-        Exception
+        Exception,
+
+        Log
     }
 
     public class OperatorInfo

@@ -5,13 +5,9 @@ using System.Xml;
 using System.Collections.Generic;
 using System.Linq;
 using log4net;
-using Microsoft.Office.Interop.Excel;
-using velnera.renmevik.ExcelReport.DBUtility;
 
 namespace velnera.renmevik.ExcelReport.Common
 {
-    using Velnera.Base.ExcelTemplate.Export;
-
     /// <summary>
     /// 模板辅助类，用于模板相关的 delegate
     /// </summary>
@@ -40,7 +36,7 @@ namespace velnera.renmevik.ExcelReport.Common
         public const string CrossTab = "crosstab";
         public const string TempData = "TempData";
 
-        private static readonly ILog Log = LogManager.GetLogger(typeof(ReportGenerateCommon));
+        private static readonly ILog Log = LogManager.GetLogger(typeof(TemplateHelper));
 
         /// <summary>
         /// 根据单元格引用（如"D1"）分离出字母部分和数字部分

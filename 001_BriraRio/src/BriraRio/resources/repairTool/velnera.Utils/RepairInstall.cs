@@ -6,11 +6,17 @@ using System.IO;
 using System.Reflection;
 using System.Security.AccessControl;
 using System.Security.Principal;
+using System.Xml;
 
 namespace Velnera.Utils
 {
     public abstract class RepairInstall : IDisposable
     {
+        /// <summary>
+        /// 修复日志
+        /// </summary>
+        protected static readonly ILog log = LogManager.GetLogger(typeof(RepairInstall));
+
         #region  INSTALLPATH
 
         /// <summary>
@@ -467,6 +473,174 @@ namespace Velnera.Utils
             catch (Exception)
             {
 
+            }
+        }
+
+        /// <summary>
+        /// 删除启动信息
+        /// </summary>
+        protected void DelStartInfo()
+        {
+            void DelFile(string file)
+            {
+                try
+                {
+                    string startTxtPath = Path.Combine(InstallPath, file);
+                    if (File.Exists(startTxtPath))
+                    {
+                        File.Delete(startTxtPath);
+                    }
+                }
+                catch (Exception)
+                {
+                    //ignore
+                }
+            }
+            DelFile("start.txt");
+        }
+
+        /// <summary>
+        /// 删除缓存
+        /// </summary>
+        protected void DelCache()
+        {
+            try
+            {
+                string cachePath = Path.Combine(InstallPath, "Cache");
+                if (Directory.Exists(cachePath))
+                {
+                    Directory.Delete(cachePath, true);
+                }
+            }
+            catch (Exception)
+            {
+                //ignore
+            }
+        }
+
+        /// <summary>
+        /// 删除首次打开标记文件
+        /// </summary>
+        protected void DelFirstFlag()
+        {
+            try
+            {
+                string firstFilePath = Path.Combine(InstallPath, "IsFirst");
+                if (File.Exists(firstFilePath))
+                {
+                    File.Delete(firstFilePath);
+                }
+            }
+            catch (Exception)
+            {
+                //ignore
+            }
+        }
+
+        protected void DelCustomReport()
+        {
+            void DelFile(string file)
+            {
+                try
+                {
+                    if (File.Exists(file))
+                    {
+                        File.Delete(file);
+                    }
+                }
+                catch (Exception)
+                {
+                    //ignore
+                }
+            }
+
+            DelFile(Path.Combine(InstallPath, "甲方报表(valrivik).xlsx"));
+            DelFile(Path.Combine(InstallPath, "ExcelTemplate", "QUALATIA_Model.xlsx"));
+            DelFile(Path.Combine(InstallPath, "ExcelTemplate", "QUALATIA_NoModel.xlsx"));
+        }
+
+        /// <summary>
+        /// 删除LdExternal目录（启动时由LdExternal重新释放）
+        /// </summary>
+        protected void DelLdExternal()
+        {
+            try
+            {
+                string ldExternalPath = Path.Combine(InstallPath, "LdExternal");
+                if (Directory.Exists(ldExternalPath))
+                {
+                    Directory.Delete(ldExternalPath, true);
+                }
+            }
+            catch (Exception)
+            {
+                //ignore
+            }
+        }
+
+        protected void AddFormula4Xml()
+        {
+            //修改系统默认的Formula配置
+            AddFormula4Xml(Path.Combine(RepairInstall.InstallPath, "ProjectFeeXml"));
+            //修改个人目录下的Formula配置
+            string path = Path.Combine(RepairInstall.InstallPath, "userInfo");
+            if (!Directory.Exists(path))
+            {
+                return;
+            }
+            DirectoryInfo userInfo = new DirectoryInfo(path);
+            foreach (DirectoryInfo user in userInfo.GetDirectories())
+            {
+                foreach (DirectoryInfo userinfo in user.GetDirectories())
+                {
+                    AddFormula4Xml(Path.Combine(userinfo.FullName, "ProjectFeeXml"), Path.Combine(RepairInstall.InstallPath, "ProjectFeeXml"));
+                }
+            }
+        }
+
+        private void AddFormula4Xml(string myFeeXmlPath, string srcFeeXmlPath = "")
+        {
+            if (Directory.Exists(myFeeXmlPath) && Directory.Exists(srcFeeXmlPath) && !File.Exists(Path.Combine(myFeeXmlPath, "Formula_232cc66d-f0b4-4cb6-94e8-ab89f93dfc46.xml")) &&
+                File.Exists(Path.Combine(srcFeeXmlPath, "Formula_232cc66d-f0b4-4cb6-94e8-ab89f93dfc46.xml")))
+            {
+                File.Copy(Path.Combine(srcFeeXmlPath, "Formula_232cc66d-f0b4-4cb6-94e8-ab89f93dfc46.xml"), Path.Combine(myFeeXmlPath, "Formula_232cc66d-f0b4-4cb6-94e8-ab89f93dfc46.xml"));
+            }
+
+            //修改个人目录前需要先判断，是否已经存在配置。
+            /*<FormulaGroup Name="人工辅料定额公式" DisplayOrder="11" Guid="232cc66d-f0b4-4cb6-94e8-ab89f93dfc46" IsDefault="0" IsFormula="0" />*/
+            string path = Path.Combine(myFeeXmlPath, "FormulaGroup.xml");
+            if (!File.Exists(path) || !File.Exists(Path.Combine(myFeeXmlPath, "Formula_232cc66d-f0b4-4cb6-94e8-ab89f93dfc46.xml")))
+            {
+                return;
+            }
+            try
+            {
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.Load(path);
+                XmlNode root = xmlDoc.SelectSingleNode("FormulaGroups");
+
+                foreach (XmlElement node in root.ChildNodes)
+                {
+                    if (node.HasAttribute("Guid") && node.GetAttribute("Guid") == "232cc66d-f0b4-4cb6-94e8-ab89f93dfc46")
+                    {
+                        return;
+                    }
+                }
+
+                XmlElement newNode;
+                newNode = xmlDoc.CreateElement("FormulaGroup");
+                newNode.SetAttribute("Name", "人工辅料定额公式");
+                newNode.SetAttribute("DisplayOrder", "11");
+                newNode.SetAttribute("Guid", "232cc66d-f0b4-4cb6-94e8-ab89f93dfc46");
+                newNode.SetAttribute("IsDefault", "0");
+                newNode.SetAttribute("IsFormula", "0");
+                root.AppendChild(newNode);
+                xmlDoc.Save(path);
+            }
+            catch (Exception ex)
+            {
+                log.Error(ex);
+                Console.WriteLine("修改人工辅料公式失败!");
             }
         }
     }

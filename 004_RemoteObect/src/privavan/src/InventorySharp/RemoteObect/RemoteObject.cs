@@ -10,6 +10,7 @@ namespace RemoteObj
     public class RemoteObject : MarshalByRefObject, IRemoteObject
     {
         public static Action<DataSet> InsertExWinner2Action { get; set; }
+        public static Action<string> UploadWinnerFileAction { get; set; }
         public bool IsExcelActiveSheet()
         {
             return true;
@@ -20,6 +21,7 @@ namespace RemoteObj
         }
         public void UploadWinnerFile(string file)
         {
+            UploadWinnerFileAction?.Invoke(file);
         }
     }
     public interface IRemoteObject

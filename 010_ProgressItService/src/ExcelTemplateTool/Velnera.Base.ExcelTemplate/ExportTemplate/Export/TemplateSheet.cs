@@ -4,9 +4,7 @@ namespace velnera.renmevik.ExcelReport.Common
     using System.Collections.Generic;
   using System.Linq;
   using System.Xml;
-    using Velnera.Base.ExcelTemplate.Export;
     using log4net;
-    using SuperWinner.ExcelReportTable.Common;
 
 
     /// <summary>
