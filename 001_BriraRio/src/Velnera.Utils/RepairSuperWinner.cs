@@ -417,7 +417,7 @@ namespace Velnera.Utils
             {
                 foreach (var list in _listSuperWinner.Union(_listVelneRa))
                 {
-                    Registry.ClassesRoot.DeleteSubKey(list.ProgId, false);
+                    Registry.ClassesRoot.DeleteSubKeyTree(list.ProgId, false);
                 }
             }
             catch (Exception ex)

@@ -98,7 +98,7 @@ namespace velnera.renmevik.ExcelReport.Common
 
                         // 如果需要处理中间零，增加一个"零"
                         int nextGroup = group - 1;
-                        if (nextGroup >= 0 && isZeroGroup[nextGroup] && !zeroFlag)
+                        if (nextGroup >= 0 && isZeroGroup[nextGroup] && !zeroFlag && intPart % (long)System.Math.Pow(10000, group) != 0)
                         {
                             sb.Append("零");
                         }
