@@ -88,7 +88,7 @@ namespace LdDumpCollect
 			{
 				try
 				{
-					Process.GetProcessById(pid);
+					Process.GetProcessById(pid).Dispose();
 				}
 				catch (Exception)
 				{
