@@ -22,7 +22,7 @@ namespace Velnera.LdExternal
             string json = Decompress(args[1]);
             string line = args[0] + "\t" + json;
             Console.WriteLine(line);
-            File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LdExternal.txt"), line + Environment.NewLine, Encoding.UTF8);
+            File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LdExternal.txt"), line + Environment.NewLine);
             return 0;
         }
 
