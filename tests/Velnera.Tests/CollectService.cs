@@ -63,6 +63,7 @@ namespace Velnera.Tests
             try
             {
                 _server.Kill();
+                _server.WaitForExit();
             }
             catch (InvalidOperationException)
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using velnera.common.Utility;
-using velnera.dhub.DataModel;
 using Velnera.LoginControl;
 using System.Windows.Forms;
 using Velnera.LoginControl.Utils;
