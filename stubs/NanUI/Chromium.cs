@@ -67,12 +67,9 @@ namespace Chromium
 
     public class CfxBrowserHost
     {
-        /// <summary>窗口移动或改变大小的通知次数</summary>
-        public int MoveOrResizeNotifications { get; private set; }
-
+        /// <summary>窗口开始移动或改变大小：没有渲染器的弹出层需要跟随，无事可做</summary>
         public void NotifyMoveOrResizeStarted()
         {
-            MoveOrResizeNotifications++;
         }
     }
 
