@@ -51,6 +51,14 @@ namespace CollectExample
             File.WriteAllBytes(Path.Combine(dumpFolder, "crash.dmp"), new byte[] { 0x4d, 0x44, 0x4d, 0x50 });
             Thread.Sleep(2000);
 
+            // 已知类型的 dump 监控：HC 监视临时目录中的 gcmini*.dmp
+            Collect.StartDumpMonitor("HC", null);
+            Collect.Click("HC dump之前");
+            var hcDump = Path.Combine(Path.GetTempPath(), "gcmini_example.dmp");
+            File.WriteAllBytes(hcDump, new byte[] { 0x4d, 0x44, 0x4d, 0x50 });
+            Thread.Sleep(2000);
+            File.Delete(hcDump);
+
             Collect.Dump("手动转储", "dump data", "txt").Wait();
 
             // 进程监视：zalbevio_windows_anycpu.exe ProcessMonitor 等本进程结束后上报日志

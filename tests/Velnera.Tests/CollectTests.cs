@@ -30,6 +30,7 @@ namespace Velnera.Tests
         {
             Box.CopyOutput("examples/CollectExample");
             Service.Use(Box);
+            Box.Env["TMPDIR"] = Box.Root;
             Directory.CreateDirectory(DumpFolder);
             File.WriteAllLines(Log, new[] { "line0", "line1", "line2" });
             using (var p = Box.Start(Path.Combine(Box.App, "CollectExample.exe"), DumpFolder, Log))
@@ -117,8 +118,9 @@ namespace Velnera.Tests
         [Fact]
         public void NewDumpFileAndProcessMonitorStartTheCollectHelper()
         {
-            // 新 dump 文件：先发出已收集的点击，再启动 006 CollectDump
+            // 新 dump 文件（自定义目录，及 HC 类型的临时目录）：先发出已收集的点击，再启动 006 CollectDump
             Assert.Contains(_run.Service.Records(), r => (string)r["operator_info"]["modules"] == "dump之前");
+            Assert.Contains(_run.Service.Records(), r => (string)r["operator_info"]["modules"] == "HC dump之前");
             Assert.Contains("at LdDumpCollect.Program.CollectDump", _run.Output);
             // 进程监视：006 ProcessMonitor 带着本进程号、日志路径与起始行运行
             var monitor = Assert.Single(_run.MonitorCommandLines, c => c.Contains(" ProcessMonitor "));
