@@ -31,21 +31,8 @@ namespace Velnera.Tests
             }
         }
 
-        private static string Invoke(Sandbox box, string method, params string[] args)
-        {
-            box.CopyOutput("tests/Invoke", Path.Combine(box.Root, "invoke"));
-            var all = new[] { Path.Combine(box.App, "velnera.base.BrowserSubprocess.exe"), "Velnera.Base.WebView.OtherUtils", method };
-            var output = box.Run(Path.Combine(box.Root, "invoke", "Invoke.exe"), Concat(all, args)).Item2;
-            return Regex.Match(output, "RESULT=(.*)").Groups[1].Value.TrimEnd('\r', '\n');
-        }
-
-        private static string[] Concat(string[] a, string[] b)
-        {
-            var all = new string[a.Length + b.Length];
-            a.CopyTo(all, 0);
-            b.CopyTo(all, a.Length);
-            return all;
-        }
+        private static string Invoke(Sandbox box, string method, params string[] args) =>
+            box.Invoke(Path.Combine(box.App, "velnera.base.BrowserSubprocess.exe"), "Velnera.Base.WebView.OtherUtils", method, args);
 
         [Theory]
         [InlineData(0, "192.0.2.1:8080", "")]

@@ -22,12 +22,7 @@ namespace Velnera.Tests
         {
             Directory.CreateDirectory(Folder);
             var script = Path.Combine(Sandbox.RepoRoot, "stubs", "collect_service", "collect_service.py");
-            _server = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" --out \"{Out}\" --certs \"{Path.Combine(Folder, "certs")}\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-            });
-            var line = _server.StandardOutput.ReadLine();
+            _server = Sandbox.StartPython($"\"{script}\" --out \"{Out}\" --certs \"{Path.Combine(Folder, "certs")}\"", out var line);
             Proxy = "http://" + line.Substring(line.LastIndexOf(' ') + 1);
         }
 

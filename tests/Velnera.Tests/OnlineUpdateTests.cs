@@ -37,12 +37,7 @@ namespace Velnera.Tests
             File.WriteAllText(Path.Combine(package, "added.txt"), "added");
             ZipFile.CreateFromDirectory(package, Path.Combine(site, "update.zip"));
             File.WriteAllText(Path.Combine(site, "update.xml"), "<UpdateInfo><AppVersion>" + version + "</AppVersion><Package>update.zip</Package></UpdateInfo>");
-            var server = Process.Start(new ProcessStartInfo("python3", $"-u -m http.server 0 --bind 127.0.0.1 --directory \"{site}\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-            });
-            var line = server.StandardOutput.ReadLine();
+            var server = Sandbox.StartPython($"-u -m http.server 0 --bind 127.0.0.1 --directory \"{site}\"", out var line);
             url = "http://127.0.0.1:" + line.Split(' ')[5] + "/update.xml";
             return server;
         }

@@ -28,8 +28,7 @@ namespace Velnera.Tests
         {
             File.WriteAllText(_data, "{\"tickets\":[\"t1\"],\"boms\":[\"tree-1\"],\"files\":[\"tree-2\"]}");
             var script = Path.Combine(Sandbox.RepoRoot, "stubs", "dhub_service", "dhub_service.py");
-            _server = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" --data \"{_data}\"") { UseShellExecute = false, RedirectStandardOutput = true });
-            var line = _server.StandardOutput.ReadLine();
+            _server = Sandbox.StartPython($"\"{script}\" --data \"{_data}\"", out var line);
             Url = "http://" + line.Substring(line.LastIndexOf(' ') + 1);
         }
 

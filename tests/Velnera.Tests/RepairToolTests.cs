@@ -183,12 +183,8 @@ namespace Velnera.Tests
             }
         }
 
-        private static string Invoke(Sandbox box, string tool, string method, params string[] args)
-        {
-            box.CopyOutput("tests/Invoke", Path.Combine(box.Root, "invoke"));
-            var run = box.Run(Path.Combine(box.Root, "invoke", "Invoke.exe"), new[] { Path.Combine(box.App, Exe(tool)), "Velnera.Utils.InstallUtils", method }.Concat(args).ToArray());
-            return run.Item2;
-        }
+        private static string Invoke(Sandbox box, string tool, string method, params string[] args) =>
+            box.Invoke(Path.Combine(box.App, Exe(tool)), "Velnera.Utils.InstallUtils", method, args);
 
         [Theory]
         [InlineData(Tool001)]
@@ -197,13 +193,13 @@ namespace Velnera.Tests
         {
             using (var box = SuperWinnerApp(tool))
             {
-                Assert.Contains("RESULT=True", Invoke(box, tool, "Repair4Start"));
+                Assert.Equal("True", Invoke(box, tool, "Repair4Start"));
                 Assert.Equal("3", box.Value(@"HKCU\SOFTWARE\Microsoft\Office\Excel\Addins\SuperWinner.Connect", "LoadBehavior"));
                 Assert.True(File.Exists(Path.Combine(box.App, "start.txt")));
             }
             using (var box = ExWinnerApp(tool))
             {
-                Assert.Contains("RESULT=True", Invoke(box, tool, "Repair4Start"));
+                Assert.Equal("True", Invoke(box, tool, "Repair4Start"));
                 Assert.Equal("/R \"" + Path.Combine(box.App, "ExWinner64.xll") + "\"", box.Value(Office + @"\Options", "OPEN"));
             }
         }
@@ -217,7 +213,7 @@ namespace Velnera.Tests
             {
                 var excel = WriteExcel(box, false);
 
-                Assert.Contains("RESULT=True", Invoke(box, tool, "ManualRepair", excel, "Excel 2016"));
+                Assert.Equal("True", Invoke(box, tool, "ManualRepair", excel, "Excel 2016"));
 
                 Assert.Equal(excel, box.Value(@"HKLM\SOFTWARE\Microsoft\Office\16.0\Excel\InstallRoot", "Path"));
                 Assert.Equal("/R \"" + Path.Combine(box.App, "ExWinner.xll") + "\"", box.Value(Office + @"\Options", "OPEN"));

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
 namespace Velnera.Tests
@@ -120,14 +120,20 @@ namespace Velnera.Tests
                 RedirectStandardInput = true,
                 WorkingDirectory = Root,
             };
+            info.EnvironmentVariables.Remove("http_proxy");
+            return Process.Start(Isolate(info));
+        }
+
+        /// <summary>子进程用沙箱的 HOME、注册表与 Env</summary>
+        private ProcessStartInfo Isolate(ProcessStartInfo info)
+        {
             info.EnvironmentVariables["HOME"] = Home;
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Machine;
-            info.EnvironmentVariables.Remove("http_proxy");
             foreach (var kv in Env)
             {
                 info.EnvironmentVariables[kv.Key] = kv.Value;
             }
-            return Process.Start(info);
+            return info;
         }
 
         /// <summary>运行 mono 程序直到结束，返回退出码与标准输出 + 标准错误</summary>
@@ -157,14 +163,23 @@ namespace Velnera.Tests
             var path = Path.Combine(dir, processName);
             File.Copy(binary, path);
             Process.Start("chmod", "+x " + Quote(path)).WaitForExit();
-            var info = new ProcessStartInfo(path, string.Join(" ", args.Select(Quote))) { UseShellExecute = false, WorkingDirectory = Root };
-            info.EnvironmentVariables["HOME"] = Home;
-            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Machine;
-            foreach (var kv in Env)
-            {
-                info.EnvironmentVariables[kv.Key] = kv.Value;
-            }
-            return Process.Start(info);
+            return Process.Start(Isolate(new ProcessStartInfo(path, string.Join(" ", args.Select(Quote))) { UseShellExecute = false, WorkingDirectory = Root }));
+        }
+
+        /// <summary>在子进程里（tests/Invoke）调用程序集中某个类型的静态方法，返回它打印的返回值</summary>
+        public string Invoke(string assembly, string type, string method, params string[] args)
+        {
+            CopyOutput("tests/Invoke", Path.Combine(Root, "invoke"));
+            var output = Run(Path.Combine(Root, "invoke", "Invoke.exe"), new[] { assembly, type, method }.Concat(args).ToArray()).Item2;
+            return Regex.Match(output, "RESULT=(.*)").Groups[1].Value.TrimEnd('\r', '\n');
+        }
+
+        /// <summary>启动一个 python3 服务，读它打印的第一行（监听的地址）</summary>
+        public static Process StartPython(string arguments, out string firstLine)
+        {
+            var server = Process.Start(new ProcessStartInfo("python3", arguments) { UseShellExecute = false, RedirectStandardOutput = true });
+            firstLine = server.StandardOutput.ReadLine();
+            return server;
         }
 
         public void Dispose()
