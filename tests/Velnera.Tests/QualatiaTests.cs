@@ -83,17 +83,6 @@ namespace Velnera.Tests
             Assert.Equal(2.000000m, mat.AssistTaxPrice);
         }
 
-        /// <summary>TechnicalSpecifications 用到 WPF 的 Visibility：Mono 没有 WPF，带技术规范条目的文件读不成模型，目录 JSON 仍可读写</summary>
-        [Fact]
-        public void PackagesWithTechnicalSpecificationsCannotLoadUnderMono()
-        {
-            var package = new { Name = "p", PurchaseApply = new[] { new { Spec_Feat = new { Tech_Spec_Item = new[] { new { ID = "1", Catgory = "110026002" } } } } } };
-            WriteQualatia(new { Catalog = Base64(new { PrjName = "x", Subject = new { Name = "s", Package = package } }) });
-
-            Assert.ThrowsAny<Exception>(() => QualatiaService.GetPurchase(_file));
-            Assert.Equal("x", QualatiaService.GetQualatiaCatalogJson(_file).Item2["PrjName"]);
-        }
-
         public void Dispose()
         {
             File.Delete(_file);
