@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using ValneRio;
@@ -122,6 +123,8 @@ namespace Velnera.Tests
             Assert.Contains(_run.Service.Records(), r => (string)r["operator_info"]["modules"] == "dump之前");
             Assert.Contains(_run.Service.Records(), r => (string)r["operator_info"]["modules"] == "HC dump之前");
             Assert.Contains("at LdDumpCollect.Program.CollectDump", _run.Output);
+            // 一个 dump 文件（新建后又多次修改）只启动一次 CollectDump：两个文件，两次（这里各以 JsonReaderException 结束）
+            Assert.Equal(2, Regex.Matches(_run.Output, "Unhandled Exception:").Count);
             // 进程监视：006 ProcessMonitor 带着本进程号、日志路径与起始行运行
             var monitor = Assert.Single(_run.MonitorCommandLines, c => c.Contains(" ProcessMonitor "));
             Assert.Contains(" " + _run.Pid + " " + _run.Log + " 1", monitor);
@@ -131,7 +134,7 @@ namespace Velnera.Tests
     }
 
     /// <summary>
-    /// 005 的规则：批次装满、同一异常只报一次
+    /// 005 的规则：批次装满、同一异常只报一次、文件的 MD5
     /// </summary>
     public class CollectRuleTests
     {
@@ -149,16 +152,42 @@ namespace Velnera.Tests
             Assert.Equal(2, clone.collect_infos.Count);
         }
 
-        private static Exception Thrown(string message)
+        /// <summary>在 depth 层调用之下抛出，不同的 depth 给出不同的堆栈</summary>
+        private static Exception Thrown(string message, int depth = 0)
         {
             try
             {
-                throw new InvalidOperationException(message);
+                Throw(message, depth);
             }
             catch (InvalidOperationException e)
             {
                 return e;
             }
+            return null;
+        }
+
+        private static void Throw(string message, int depth)
+        {
+            if (depth > 0)
+            {
+                Throw(message, depth - 1);
+            }
+            throw new InvalidOperationException(message);
+        }
+
+        [Fact]
+        public void Md5OfAFileLeavesTheFileFree()
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, "abc");
+            var md5 = typeof(Collect).Assembly.GetType("ValneRio.Utils.EncryptHelper").GetMethod("GetMD5FromFile");
+
+            Assert.Equal("900150983cd24fb0d6963f7d28e17f72", md5.Invoke(null, new object[] { file }));
+            // 算完即关闭文件：可以独占打开
+            using (File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+            }
+            File.Delete(file);
         }
 
         /// <summary>
@@ -190,7 +219,14 @@ namespace Velnera.Tests
                     {
                         doException.Invoke(null, new object[] { other });
                     }
-                    for (var i = 0; i < 100 && service.Records().Count < 2; i++)
+                    // 异常监控为每个异常起一个任务：同时到达的异常各报一次，一条不丢
+                    var together = Enumerable.Range(1, 20).Select(i => Thrown("n" + i, i)).ToList();
+                    var gate = new ManualResetEventSlim();
+                    var threads = together.Concat(together).Select(e => new Thread(() => { gate.Wait(); doException.Invoke(null, new object[] { e }); })).ToList();
+                    threads.ForEach(t => t.Start());
+                    gate.Set();
+                    threads.ForEach(t => t.Join());
+                    for (var i = 0; i < 600 && service.Records().Count < 22; i++)
                     {
                         Thread.Sleep(100);
                     }
@@ -202,7 +238,8 @@ namespace Velnera.Tests
                 }
 
                 var records = service.Records();
-                Assert.Equal(new[] { "one", "two" }, records.Select(r => (string)r["operator_info"]["comment"]).OrderBy(c => c));
+                var expected = new[] { "one", "two" }.Concat(Enumerable.Range(1, 20).Select(i => "n" + i));
+                Assert.Equal(expected.OrderBy(c => c), records.Select(r => (string)r["operator_info"]["comment"]).OrderBy(c => c));
                 Assert.All(records, r => Assert.Equal("Exception", (string)r["operator_info"]["type"]));
                 Assert.All(records, r => Assert.EndsWith("Log:\n\nline1\n", (string)r["operator_info"]["data"]));
                 Assert.All(records, r => Assert.DoesNotContain("line0", (string)r["operator_info"]["data"]));

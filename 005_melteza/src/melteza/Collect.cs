@@ -68,19 +68,22 @@ namespace ValneRio
         private static void DoException(Exception ex)
         {
             var messageKey = ex.StackTrace;
-            if (!_recordExceptions.Contains(messageKey))
+            lock (_recordExceptions)
             {
-                _recordExceptions.Add(messageKey);
+                if (!_recordExceptions.Contains(messageKey))
+                {
+                    _recordExceptions.Add(messageKey);
 
-                CollectInfo info = CreateCollectInfo();
+                    CollectInfo info = CreateCollectInfo();
 
-                info.operator_info = new OperatorInfo(CollectType.Exception);
-                info.operator_info.ext1 = "txt"; //文件后缀
-                info.operator_info.ext2 = EncryptHelper.GetMD5String(messageKey); //异常文件名的md5
-                info.operator_info.comment = ex.Message;
-                info.operator_info.data = ex.ToString() + "\n\nLog:\n\n" + GetLogContent(_logPath, _logStartLine);
+                    info.operator_info = new OperatorInfo(CollectType.Exception);
+                    info.operator_info.ext1 = "txt"; //文件后缀
+                    info.operator_info.ext2 = EncryptHelper.GetMD5String(messageKey); //异常文件名的md5
+                    info.operator_info.comment = ex.Message;
+                    info.operator_info.data = ex.ToString() + "\n\nLog:\n\n" + GetLogContent(_logPath, _logStartLine);
 
-                DoCollect(info, true);
+                    DoCollect(info, true);
+                }
             }
         }
 
@@ -183,10 +186,13 @@ namespace ValneRio
         /// </summary>
         public static void DumpBucket()
         {
-            if (_collectBatchInfo.collect_infos.Count > 0)
+            lock (_collectBatchInfo)
             {
-                DoCollectBatch(_collectBatchInfo.Clone());
-                _collectBatchInfo.collect_infos.Clear();
+                if (_collectBatchInfo.collect_infos.Count > 0)
+                {
+                    DoCollectBatch(_collectBatchInfo.Clone());
+                    _collectBatchInfo.collect_infos.Clear();
+                }
             }
         }
 
@@ -312,11 +318,14 @@ namespace ValneRio
                 return task;
             }
             
-            _collectBatchInfo.collect_infos.Add(info);
-            if (dump || _collectBatchInfo.IsFill())
+            lock (_collectBatchInfo)
             {
-                task = DoCollectBatch(_collectBatchInfo.Clone());
-                _collectBatchInfo.collect_infos.Clear();
+                _collectBatchInfo.collect_infos.Add(info);
+                if (dump || _collectBatchInfo.IsFill())
+                {
+                    task = DoCollectBatch(_collectBatchInfo.Clone());
+                    _collectBatchInfo.collect_infos.Clear();
+                }
             }
             return task;
         }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
@@ -12,6 +13,11 @@ namespace ValneRio
         private string _pattern;
 
         private FileSystemWatcher watcher = new FileSystemWatcher();
+
+        /// <summary>
+        /// 已通知过的dump文件，新建与随后的多次修改只通知一次
+        /// </summary>
+        private readonly HashSet<string> _dumpFiles = new HashSet<string>();
 
         public delegate void OnDumpCreatedEvent(FileSystemEventArgs e);
         public event OnDumpCreatedEvent OnDumpCreatedEventHander;
@@ -84,6 +90,13 @@ namespace ValneRio
         {
             if (Regex.IsMatch(e.Name, _pattern, RegexOptions.IgnoreCase))
             {
+                lock (_dumpFiles)
+                {
+                    if (!_dumpFiles.Add(e.FullPath))
+                    {
+                        return;
+                    }
+                }
                 OnDumpCreatedEventHander?.Invoke(e);
             }
         }

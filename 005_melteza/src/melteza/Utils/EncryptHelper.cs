@@ -130,9 +130,11 @@ namespace ValneRio.Utils
             var md5 = MD5.Create();
             if (!File.Exists(path))
                 return "";
-            var file = File.OpenRead(path);
-            byte[] val = md5.ComputeHash(file);
-            return GetbyteToString(val);
+            using (var file = File.OpenRead(path))
+            {
+                byte[] val = md5.ComputeHash(file);
+                return GetbyteToString(val);
+            }
         }
 
         private static string GetbyteToString(byte[] data)
