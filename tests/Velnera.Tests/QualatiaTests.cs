@@ -83,6 +83,25 @@ namespace Velnera.Tests
             Assert.Equal(2.000000m, mat.AssistTaxPrice);
         }
 
+        [Fact]
+        public void TotalsFollowEachEditOfQuantityAndPrice()
+        {
+            var item = new PriceRequirementsItems { CmpnUnitPrice = 2.5m, CmpnQtyW = 4 };
+            Assert.Equal(10m, item.CmpnTaxTotPrice);
+            item.CmpnQtyW = 0;
+            Assert.Equal(0m, item.CmpnTaxTotPrice);
+
+            var quote = new ProjectDetailQuote { Quantity = 2, Price = 10m, Rate = 13m };
+            Assert.Equal(20m, quote.SumPrice);
+            Assert.Equal(22.6m, quote.TaxSumPrice);
+            quote.Quantity = 3;
+            Assert.Equal(30m, quote.SumPrice);
+            Assert.Equal(33.9m, quote.TaxSumPrice);
+            quote.Price = 0m;
+            Assert.Equal(0m, quote.SumPrice);
+            Assert.Equal(0m, quote.TaxSumPrice);
+        }
+
         public void Dispose()
         {
             File.Delete(_file);

@@ -90,7 +90,7 @@ namespace Velnera.Common.Qualatia.Models.Data
             get { return _cmpnQtyW; }
             set
             {
-                if (value != 0 && CmpnUnitPrice != decimal.Zero)
+                if (CmpnUnitPrice != decimal.Zero)
                 {
                     //总计=数量*单价
                     CmpnTaxTotPrice = Math.Round(Convert.ToDecimal(value) * CmpnUnitPrice, 6, MidpointRounding.AwayFromZero);
@@ -115,7 +115,7 @@ namespace Velnera.Common.Qualatia.Models.Data
             {
                 // 保留6位小数、四舍五入
                 value = Math.Round(value, 6);
-                if (CmpnQtyW != 0 && value != decimal.Zero)
+                if (CmpnQtyW != 0)
                 {
                     //总计=数量*单价
                     CmpnTaxTotPrice = Math.Round(Convert.ToDecimal(CmpnQtyW) * value, 6, MidpointRounding.AwayFromZero);

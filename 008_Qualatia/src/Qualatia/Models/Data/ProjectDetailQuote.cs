@@ -38,6 +38,10 @@ namespace Velnera.Common.Qualatia.Models.Data
             set
             {
                 _quantity = value;
+                SumPrice = Math.Round(Price * value, 6, MidpointRounding.AwayFromZero);
+                TaxSumPrice = Price != decimal.Zero
+                    ? Math.Round((Price * (Rate / 100) + Price) * value, 6, MidpointRounding.AwayFromZero)
+                    : Math.Round(TaxPrice * value, 6, MidpointRounding.AwayFromZero);
                 RowEditColor = "X";
             }
         }
@@ -53,6 +57,11 @@ namespace Velnera.Common.Qualatia.Models.Data
                 {
                     SumPrice = Math.Round(Price * Quantity,6, MidpointRounding.AwayFromZero);
                     TaxSumPrice = Math.Round((Price * (Rate / 100) + Price) * Quantity, 6, MidpointRounding.AwayFromZero);
+                }
+                else
+                {
+                    SumPrice = decimal.Zero;
+                    TaxSumPrice = decimal.Zero;
                 }
                 TaxPrice = Price != decimal.Zero && Rate != decimal.Zero
                     ? Math.Round(Price * (Rate / 100) + Price, 6, MidpointRounding.AwayFromZero)
