@@ -128,6 +128,8 @@ namespace Velnera.Tests
             m.UpdateColumnType("数量", typeof(int));
             m.Add(1, 2, "断路器").Add(1, 3, 3);
             m.Add(2, 2, null).Add(2, 3, 2);
+            m.Add(3, 3, 1).Add(3, 2, "隔离开关");
+            m.Add(4, 3, 4);
 
             DataTable table = m;
 
@@ -136,6 +138,8 @@ namespace Velnera.Tests
             Assert.Equal(typeof(int), table.Columns["数量"].DataType);
             Assert.Equal(new object[] { "断路器", 3 }, table.Rows[0].ItemArray);
             Assert.Equal(new object[] { "", 2 }, table.Rows[1].ItemArray);
+            Assert.Equal(new object[] { "隔离开关", 1 }, table.Rows[2].ItemArray);
+            Assert.Equal(new object[] { DBNull.Value, 4 }, table.Rows[3].ItemArray);
             Assert.Null((DataTable)new Matrix());
         }
 
@@ -250,6 +254,8 @@ namespace Velnera.Tests
             Assert.Equal("报价汇总", schema);
             Assert.True(exist);
             Assert.Contains("template=\"回执.xlsx\"", File.ReadAllText(copy));
+            Assert.True(TemplateHelper.CopySheetsToNewXml(new List<string> { "明细", "汇总" }, _template, copy, null, out xlsx, out schema, out exist));
+            Assert.Equal(new[] { "汇总", "明细" }, SheetNames(copy));
             TemplateHelper.CopySheetsToNewXml(new List<string> { "无" }, _template, copy, null, out xlsx, out schema, out exist);
             Assert.False(exist);
 

@@ -478,7 +478,7 @@ namespace velnera.renmevik.ExcelReport.Common
                 {
                     for (int i = 1; i < workbook.Worksheets.Count + 1; i++)
                     {
-                        Worksheet item = workbook.Worksheets(i);
+                        Worksheet item = workbook.Worksheets[i] as Worksheet;
                         if (sheets.Contains(item.Name))
                         {
                             worksheetAry.Add(item);

@@ -220,23 +220,20 @@ namespace velnera.renmevik.ExcelReport.Common
                     {
                         var cnt = 0;
                         var kvs = new Dictionary<XmlNode, List<XmlElement>>();
-                        foreach (var s in targetSheets)
+                        foreach (var sheet in sheets)
                         {
-                            foreach (var sheet in sheets)
+                            if (!targetSheets.Contains(sheet.GetAttribute(Name)))
                             {
-                                if (!s.Equals(sheet.GetAttribute(Name)))
+                                var parent = sheet.ParentNode ?? xmlDocument;
+                                if (kvs.ContainsKey(parent))
                                 {
-                                    var parent = sheet.ParentNode ?? xmlDocument;
-                                    if (kvs.ContainsKey(parent))
-                                    {
-                                        kvs[parent].Add(sheet);
-                                    }
-                                    else
-                                    {
-                                        kvs.Add(parent, new List<XmlElement>() { sheet });
-                                    }
-                                    cnt++;
+                                    kvs[parent].Add(sheet);
                                 }
+                                else
+                                {
+                                    kvs.Add(parent, new List<XmlElement>() { sheet });
+                                }
+                                cnt++;
                             }
                         }
 

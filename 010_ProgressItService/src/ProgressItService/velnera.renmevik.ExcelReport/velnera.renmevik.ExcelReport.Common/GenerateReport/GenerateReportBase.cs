@@ -301,6 +301,7 @@ namespace velnera.renmevik.ExcelReport.Common
             catch (Exception ex)
             {
                 this.Log.Error(ex.ToString());
+                return false;
             }
             return true;
         }
@@ -341,6 +342,7 @@ namespace velnera.renmevik.ExcelReport.Common
             catch (Exception ex)
             {
                 this.Log.Error(ex);
+                throw;
             }
 
         }
@@ -386,6 +388,10 @@ namespace velnera.renmevik.ExcelReport.Common
         private Dictionary<string, TemplateSheetMatrix> GetTemplateSheets(string xmlPath)
         {
             var dict = new Dictionary<string, TemplateSheetMatrix>();
+            if (!File.Exists(xmlPath))
+            {
+                return dict;
+            }
             var xmlDoc = new XmlDocument() { XmlResolver = null };
             xmlDoc.Load(xmlPath);
             var sheets = new List<XmlElement>();

@@ -395,12 +395,17 @@ namespace velnera.renmevik.ExcelReport.Common
                     {
                         if (row.Value?.Count > 0)
                         {
-                            var values = new object[row.Value.Count];
+                            var values = new object[dt.Columns.Count];
                             for (var i = 0; i < row.Value.Count; i++)
                             {
                                 if (row.Value[i] != null)
                                 {
-                                    values[i] = row.Value[i].Value == null ? string.Empty : row.Value[i].Value;
+                                    //按单元格所在列的列名放入对应的列
+                                    var index = dt.Columns.IndexOf(row.Value[i].Label);
+                                    if (index >= 0)
+                                    {
+                                        values[index] = row.Value[i].Value == null ? string.Empty : row.Value[i].Value;
+                                    }
                                 }
                                 else
                                 {
