@@ -178,6 +178,7 @@ namespace Velnera.Tests
                 var run = RunTool(box, tool);
 
                 Assert.Contains("无法检测出当前是需修复的软件类别!", run.Item2);
+                Assert.Equal(0, run.Item1);
                 Assert.False(Directory.Exists(Path.Combine(box.Home, ".mono")));
                 Assert.Empty(Directory.GetDirectories(box.Machine));
             }

@@ -13,7 +13,7 @@ namespace Velnera.Utils
             {
                 using (var repair = repairFactory.CreateRepair())
                 {
-                    result = repair.Install();
+                    result = repair != null && repair.Install();
                 }
             }
             return result;
@@ -26,7 +26,7 @@ namespace Velnera.Utils
             {
                 using (var repair = repairFactory.CreateRepair())
                 {
-                    result = repair.UnInstall();
+                    result = repair != null && repair.UnInstall();
                 }
             }
             return result;
@@ -39,7 +39,7 @@ namespace Velnera.Utils
             {
                 using (var repair = repairFactory.CreateRepair())
                 {
-                    result = repair.Repair4Start();
+                    result = repair != null && repair.Repair4Start();
                 }
             }
             return result;
@@ -52,7 +52,7 @@ namespace Velnera.Utils
             {
                 using (var repair = repairFactory.CreateRepair())
                 {
-                    result = repair.ManualRepair(excelExePath, excelVersion);
+                    result = repair != null && repair.ManualRepair(excelExePath, excelVersion);
                 }
             }
             return result;

@@ -264,7 +264,7 @@ namespace Velnera.Utils
             {
                 var loadTypeKey = root.OpenSubKey("SOFTWARE\\Kingsoft\\Office\\ET\\AddinsWL",
                     RegistryKeyPermissionCheck.ReadWriteSubTree,
-                    RegistryRights.ExecuteKey);
+                    RegistryRights.WriteKey);
                 if (loadTypeKey != null)
                 {
                     loadTypeKey.DeleteValue(_progId, false);
