@@ -68,22 +68,22 @@ namespace ValneRio
         private static void DoException(Exception ex)
         {
             var messageKey = ex.StackTrace;
+            bool added;
             lock (_recordExceptions)
             {
-                if (!_recordExceptions.Contains(messageKey))
-                {
-                    _recordExceptions.Add(messageKey);
+                added = _recordExceptions.Add(messageKey);
+            }
+            if (added)
+            {
+                CollectInfo info = CreateCollectInfo();
 
-                    CollectInfo info = CreateCollectInfo();
+                info.operator_info = new OperatorInfo(CollectType.Exception);
+                info.operator_info.ext1 = "txt"; //文件后缀
+                info.operator_info.ext2 = EncryptHelper.GetMD5String(messageKey); //异常文件名的md5
+                info.operator_info.comment = ex.Message;
+                info.operator_info.data = ex.ToString() + "\n\nLog:\n\n" + GetLogContent(_logPath, _logStartLine);
 
-                    info.operator_info = new OperatorInfo(CollectType.Exception);
-                    info.operator_info.ext1 = "txt"; //文件后缀
-                    info.operator_info.ext2 = EncryptHelper.GetMD5String(messageKey); //异常文件名的md5
-                    info.operator_info.comment = ex.Message;
-                    info.operator_info.data = ex.ToString() + "\n\nLog:\n\n" + GetLogContent(_logPath, _logStartLine);
-
-                    DoCollect(info, true);
-                }
+                DoCollect(info, true);
             }
         }
 
