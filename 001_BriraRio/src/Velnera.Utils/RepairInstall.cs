@@ -125,18 +125,18 @@ namespace Velnera.Utils
                 {
 
                     //修改系统程序列表，采用xp版本niu程序启动
-                    string tmpRPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "velnera.base.NetDimension.NanUI.XP.dll");
+                    string xpFileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "velnera.base.NetDimension.NanUI.XP.dll");
 
-                    string rPath2 = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "velnera.base.NetDimension.NanUI.dll");
+                    string nanFileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "velnera.base.NetDimension.NanUI.dll");
 
-                    if (File.Exists(tmpRPath))
+                    if (File.Exists(xpFileName))
                     {
-                        if (File.Exists(rPath2))
+                        if (File.Exists(nanFileName))
                         {
-                            File.Delete(rPath2);
+                            File.Delete(nanFileName);
                         }
 
-                        File.Move(tmpRPath, rPath2);
+                        File.Move(xpFileName, nanFileName);
                     }
                 }
             }
@@ -168,10 +168,10 @@ namespace Velnera.Utils
                     return;
                 }
 
-                FileVersionInfo info1 = FileVersionInfo.GetVersionInfo(newPath);
-                FileVersionInfo info2 = FileVersionInfo.GetVersionInfo(strPath);
+                FileVersionInfo newInfo = FileVersionInfo.GetVersionInfo(newPath);
+                FileVersionInfo oldInfo = FileVersionInfo.GetVersionInfo(strPath);
 
-                if (info1.ProductVersion != info2.ProductVersion)
+                if (newInfo.ProductVersion != oldInfo.ProductVersion)
                 {
                     File.Copy(strPath, newPath, true);
                 }
@@ -190,15 +190,15 @@ namespace Velnera.Utils
         {
             try
             {
-                RegistryKey localMachine = Registry.CurrentUser;
-                RegistryKey localMachineKey = localMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.WriteKey);
+                RegistryKey currentUser = Registry.CurrentUser;
+                RegistryKey layersKey = currentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.WriteKey);
 
-                if (localMachineKey == null)
+                if (layersKey == null)
                 {
-                    localMachineKey = localMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers");
+                    layersKey = currentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers");
                 }
 
-                if (localMachineKey == null)
+                if (layersKey == null)
                 {
                     Registry.CurrentUser.Close();
                     return;
@@ -209,32 +209,31 @@ namespace Velnera.Utils
 
                 string basePath64 = Path.Combine(InstallPath, "velnera.base.BrowserSubprocess64.exe");
 
-                string tmpPath = Path.Combine(InstallPath, "DwgGrillTool", "velnera.base.BrowserSubprocess.exe");
+                string dwgGrillToolPath = Path.Combine(InstallPath, "DwgGrillTool", "velnera.base.BrowserSubprocess.exe");
 
-                string value2 = "HIGHDPIAWARE";
+                string highDpiFlag = "HIGHDPIAWARE";
                 if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >= 2)
                 {
-                    value2 = "~ HIGHDPIAWARE";
+                    highDpiFlag = "~ HIGHDPIAWARE";
                 }
 
                 if (File.Exists(basePath))
                 {
-                    localMachineKey.SetValue(basePath, value2);
+                    layersKey.SetValue(basePath, highDpiFlag);
                 }
 
                 if (File.Exists(basePath64))
                 {
-                    localMachineKey.SetValue(basePath64, value2);
+                    layersKey.SetValue(basePath64, highDpiFlag);
                 }
 
-                if (File.Exists(tmpPath))
+                if (File.Exists(dwgGrillToolPath))
                 {
-                    localMachineKey.SetValue(tmpPath, value2);
+                    layersKey.SetValue(dwgGrillToolPath, highDpiFlag);
                 }
-                localMachineKey.Close();
-                localMachineKey.Dispose();
-                RegistryKey localMachine2 = Registry.LocalMachine;
-                localMachine2.Close();
+                layersKey.Close();
+                layersKey.Dispose();
+                Registry.LocalMachine.Close();
             }
             catch (Exception)
             {
@@ -249,10 +248,10 @@ namespace Velnera.Utils
         {
             try
             {
-                RegistryKey localMachine = Registry.CurrentUser;
-                RegistryKey localMachineKey = localMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.WriteKey);
+                RegistryKey currentUser = Registry.CurrentUser;
+                RegistryKey layersKey = currentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.WriteKey);
 
-                if (localMachineKey == null)
+                if (layersKey == null)
                 {
                     Registry.CurrentUser.Close();
                     return;
@@ -263,17 +262,16 @@ namespace Velnera.Utils
 
                 string basePath64 = Path.Combine(InstallPath, "velnera.base.BrowserSubprocess64.exe");
 
-                string tmpPath = Path.Combine(InstallPath, "DwgGrillTool", "velnera.base.BrowserSubprocess.exe");
+                string dwgGrillToolPath = Path.Combine(InstallPath, "DwgGrillTool", "velnera.base.BrowserSubprocess.exe");
 
 
-                localMachineKey.DeleteValue(basePath, false);
-                localMachineKey.DeleteValue(basePath64, false);
-                localMachineKey.DeleteValue(tmpPath, false);
+                layersKey.DeleteValue(basePath, false);
+                layersKey.DeleteValue(basePath64, false);
+                layersKey.DeleteValue(dwgGrillToolPath, false);
 
-                localMachineKey.Close();
-                localMachineKey.Dispose();
-                RegistryKey localMachine2 = Registry.LocalMachine;
-                localMachine2.Close();
+                layersKey.Close();
+                layersKey.Dispose();
+                Registry.LocalMachine.Close();
             }
             catch (Exception)
             {
@@ -365,13 +363,13 @@ namespace Velnera.Utils
 
             string writeInstallPath = InstallPath.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar);
 
-            RegistryKey localMachine = root.OpenSubKey(@"SOFTWARE", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.WriteKey);
-            if (localMachine != null)
+            RegistryKey software = root.OpenSubKey(@"SOFTWARE", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.WriteKey);
+            if (software != null)
             {
-                RegistryKey velneRa = localMachine.OpenSubKey("VelneRa", true);
+                RegistryKey velneRa = software.OpenSubKey("VelneRa", true);
                 if (velneRa == null)
                 {
-                    velneRa = localMachine.CreateSubKey("VelneRa", RegistryKeyPermissionCheck.ReadWriteSubTree);
+                    velneRa = software.CreateSubKey("VelneRa", RegistryKeyPermissionCheck.ReadWriteSubTree);
                 }
 
                 RegistryKey key = velneRa.OpenSubKey(keyName, true);
@@ -395,8 +393,8 @@ namespace Velnera.Utils
                     key.SetValue("INSTALLPATH", writeInstallPath);
                 }
 
-                localMachine.Close();
-                localMachine.Dispose();
+                software.Close();
+                software.Dispose();
             }
 
             root.Close();
@@ -432,17 +430,17 @@ namespace Velnera.Utils
             if (root == null)
                 return;
 
-            RegistryKey localMachine = root.OpenSubKey(@"SOFTWARE", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.WriteKey);
-            if (localMachine != null)
+            RegistryKey software = root.OpenSubKey(@"SOFTWARE", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.WriteKey);
+            if (software != null)
             {
-                RegistryKey velneRa = localMachine.OpenSubKey("VelneRa", true);
+                RegistryKey velneRa = software.OpenSubKey("VelneRa", true);
                 if (velneRa != null)
                 {
                     velneRa.DeleteSubKeyTree(keyName, false);
                 }
 
-                localMachine.Close();
-                localMachine.Dispose();
+                software.Close();
+                software.Dispose();
             }
             root.Close();
         }
