@@ -151,10 +151,10 @@ namespace Velnera.Utils
         private void GetExcelInfo(RegistryView registryView)
         {
             #region 获取系统的Office信息
-            RegistryKey userKey;
-            using (userKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView))
+            RegistryKey localMachine;
+            using (localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView))
             {
-                RegistryKey officeKey = userKey.OpenSubKey("SOFTWARE\\Microsoft\\Office", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+                RegistryKey officeKey = localMachine.OpenSubKey("SOFTWARE\\Microsoft\\Office", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
                 /*office安装根目录存在*/
                 if (officeKey != null)
                 {
@@ -219,21 +219,21 @@ namespace Velnera.Utils
             //检测Excel位数
             if (string.IsNullOrEmpty(excelInfo.Bitness))
             {
-                RegistryKey softwareKey = officeKey.OpenSubKey(valuename + "\\Outlook", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+                RegistryKey outlookKey = officeKey.OpenSubKey(valuename + "\\Outlook", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
 
-                if (softwareKey != null && softwareKey.GetValue("Bitness") != null)
+                if (outlookKey != null && outlookKey.GetValue("Bitness") != null)
                 {
-                    if (softwareKey.GetValue("Bitness").ToString().ToLower() == "x86")
+                    if (outlookKey.GetValue("Bitness").ToString().ToLower() == "x86")
                     {
                         excelInfo.Bitness = "32";
                     }
-                    else if (softwareKey.GetValue("Bitness").ToString().ToLower() == "x64")
+                    else if (outlookKey.GetValue("Bitness").ToString().ToLower() == "x64")
                     {
                         excelInfo.Bitness = "64";
                     }
 
-                    softwareKey.Close();
-                    softwareKey.Dispose();
+                    outlookKey.Close();
+                    outlookKey.Dispose();
                 }
             }
 
@@ -407,7 +407,7 @@ namespace Velnera.Utils
             /*更换每一个Excel引用session位置和自定义映射的Online项。*/
             foreach (ExcelInfo item in this._listExcelInfo)
             {
-                if (WriteXllReg1(officeKey, item) && WriteXllReg2(officeKey, item))
+                if (WriteTrustedLocationReg(officeKey, item) && WriteOpenOptionReg(officeKey, item))
                 {
                     success = true;
                 }
@@ -427,7 +427,7 @@ namespace Velnera.Utils
         /// <param name="officeKey">officeKeys</param>
         /// <param name="excelInfo">ExcelInfo</param>
         /// <returns></returns>
-        private bool WriteXllReg1(RegistryKey officeKey, ExcelInfo excelInfo)
+        private bool WriteTrustedLocationReg(RegistryKey officeKey, ExcelInfo excelInfo)
         {
             try
             {
@@ -493,7 +493,7 @@ namespace Velnera.Utils
         /// <param name="officeKey">officeKeys</param>
         /// <param name="excelInfo">ExcelInfo</param>
         /// <returns></returns>
-        private bool WriteXllReg2(RegistryKey officeKey, ExcelInfo excelInfo)
+        private bool WriteOpenOptionReg(RegistryKey officeKey, ExcelInfo excelInfo)
         {
             try
             {    /*添加Excel Options快捷方式*/
@@ -566,7 +566,7 @@ namespace Velnera.Utils
             /*更换每一个Excel引用session位置和自定义映射的Online项。*/
             foreach (ExcelInfo item in this._listExcelInfo)
             {
-                if (DeletAllXllReg1(officeKey, item) && DeletAllXllReg2(officeKey, item))
+                if (DeleteTrustedLocationReg(officeKey, item) && DeleteOpenOptionReg(officeKey, item))
                 {
                     success = true;
                 }
@@ -586,7 +586,7 @@ namespace Velnera.Utils
         /// <param name="excelKey">excelKeys</param>
         /// <param name="excelInfo">ExcelInfo</param>
         /// <returns></returns>
-        private static bool DeletAllXllReg1(RegistryKey excelKey, ExcelInfo excelInfo)
+        private static bool DeleteTrustedLocationReg(RegistryKey excelKey, ExcelInfo excelInfo)
         {
             bool success = false;
             try
@@ -643,7 +643,7 @@ namespace Velnera.Utils
         /// <param name="excelKey">excelKeys</param>
         /// <param name="excelInfo">ExcelInfo</param>
         /// <returns></returns>
-        private static bool DeletAllXllReg2(RegistryKey excelKey, ExcelInfo excelInfo)
+        private static bool DeleteOpenOptionReg(RegistryKey excelKey, ExcelInfo excelInfo)
         {
             bool EndsWithXll(string str)
             {
@@ -783,21 +783,21 @@ namespace Velnera.Utils
             try
             {
                 #region 删除有问题的加载启动项
-                RegistryKey officeKey1 = Registry.CurrentUser.OpenSubKey("SOFTWARE\\MicroSoft\\Office",
+                RegistryKey officeKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\MicroSoft\\Office",
                         RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
                 foreach (ExcelInfo item in this._listExcelInfo)
                 {
                     string excelVersion = item.Mapped;
 
-                    using (RegistryKey excelKey = officeKey1.OpenSubKey(excelVersion + "\\Excel\\Resiliency", true))
+                    using (RegistryKey excelKey = officeKey.OpenSubKey(excelVersion + "\\Excel\\Resiliency", true))
                     {
                         excelKey?.DeleteSubKeyTree("StartupItems", false);
                         excelKey?.Close();
                     }
                 }
 
-                officeKey1.Close();
-                officeKey1.Dispose();
+                officeKey.Close();
+                officeKey.Dispose();
                 Registry.CurrentUser.Close();
                 #endregion
             }
@@ -1034,51 +1034,51 @@ namespace Velnera.Utils
             try
             {
                 /*桌面路径*/
-                var myDekstopDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), lnkName);
-                if (File.Exists(myDekstopDir))
+                var desktopLnk = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), lnkName);
+                if (File.Exists(desktopLnk))
                 {
-                    File.Delete(myDekstopDir);
+                    File.Delete(desktopLnk);
                 }
 
-                myDekstopDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), lnkName);
-                if (File.Exists(myDekstopDir))
+                desktopLnk = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), lnkName);
+                if (File.Exists(desktopLnk))
                 {
-                    File.Delete(myDekstopDir);
+                    File.Delete(desktopLnk);
                 }
 
-                myDekstopDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), lnkName);
-                if (File.Exists(myDekstopDir))
+                desktopLnk = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), lnkName);
+                if (File.Exists(desktopLnk))
                 {
-                    File.Delete(myDekstopDir);
+                    File.Delete(desktopLnk);
                 }
 
                 /*开始菜单路径*/
                 var startMenuDir = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
-                var myStartDir = Path.Combine(startMenuDir, "利驰软件", "ExWinner成套报价软件", lnkName);
-                if (File.Exists(myStartDir))
+                var startMenuLnk = Path.Combine(startMenuDir, "利驰软件", "ExWinner成套报价软件", lnkName);
+                if (File.Exists(startMenuLnk))
                 {
-                    File.Delete(myStartDir);
+                    File.Delete(startMenuLnk);
                 }
 
-                myStartDir = Path.Combine(startMenuDir, "利驰软件", "ExWinner成套报价软件(DHub)", lnkName);
-                if (File.Exists(myStartDir))
+                startMenuLnk = Path.Combine(startMenuDir, "利驰软件", "ExWinner成套报价软件(DHub)", lnkName);
+                if (File.Exists(startMenuLnk))
                 {
-                    File.Delete(myStartDir);
+                    File.Delete(startMenuLnk);
                 }
 
                 /*公共的*/
                 startMenuDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms);
 
-                myStartDir = Path.Combine(startMenuDir, "利驰软件", "ExWinner成套报价软件", lnkName);
-                if (File.Exists(myStartDir))
+                startMenuLnk = Path.Combine(startMenuDir, "利驰软件", "ExWinner成套报价软件", lnkName);
+                if (File.Exists(startMenuLnk))
                 {
-                    File.Delete(myStartDir);
+                    File.Delete(startMenuLnk);
                 }
 
-                myStartDir = Path.Combine(startMenuDir, "利驰软件", "ExWinner成套报价软件(DHub)", lnkName);
-                if (File.Exists(myStartDir))
+                startMenuLnk = Path.Combine(startMenuDir, "利驰软件", "ExWinner成套报价软件(DHub)", lnkName);
+                if (File.Exists(startMenuLnk))
                 {
-                    File.Delete(myStartDir);
+                    File.Delete(startMenuLnk);
                 }
             }
             catch (Exception)
@@ -1103,8 +1103,8 @@ namespace Velnera.Utils
             foreach (ExcelInfo item in this._listExcelInfo)
             {
                 /*更换每一个Excel引用session位置和自定义映射的Online项。*/
-                DelOtherXllReg1(officeKey, item);
-                DelOtherXllReg2(officeKey, item);
+                DelOtherTrustedLocationReg(officeKey, item);
+                DelOtherOpenOptionReg(officeKey, item);
             }
 
             officeKey.Close();
@@ -1117,7 +1117,7 @@ namespace Velnera.Utils
         /// </summary>
         /// <param name="excelKey"></param>
         /// <param name="excelInfo"></param>
-        private static void DelOtherXllReg1(RegistryKey excelKey, ExcelInfo excelInfo)
+        private static void DelOtherTrustedLocationReg(RegistryKey excelKey, ExcelInfo excelInfo)
         {
             try
             {
@@ -1174,7 +1174,7 @@ namespace Velnera.Utils
         /// </summary>
         /// <param name="excelKey"></param>
         /// <param name="excelInfo"></param>
-        private static void DelOtherXllReg2(RegistryKey excelKey, ExcelInfo excelInfo)
+        private static void DelOtherOpenOptionReg(RegistryKey excelKey, ExcelInfo excelInfo)
         {
             try
             {
@@ -1263,41 +1263,41 @@ namespace Velnera.Utils
                     return;
                 }
 
-                RegistryKey localKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Office", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+                RegistryKey officeKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Office", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
 
-                if (localKey == null)
+                if (officeKey == null)
                 {
                     Registry.LocalMachine.Close();
                     return;
                 }
 
-                var temp = localKey.OpenSubKey(rootVersion, true);
-                if (temp == null)
+                var versionKey = officeKey.OpenSubKey(rootVersion, true);
+                if (versionKey == null)
                 {
-                    temp = localKey.CreateSubKey(rootVersion);
+                    versionKey = officeKey.CreateSubKey(rootVersion);
                 }
 
-                var temp1 = temp.OpenSubKey("Excel", true);
-                if (temp1 == null)
+                var excelKey = versionKey.OpenSubKey("Excel", true);
+                if (excelKey == null)
                 {
-                    temp1 = temp.CreateSubKey("Excel");
+                    excelKey = versionKey.CreateSubKey("Excel");
                 }
 
-                var temp2 = temp1.OpenSubKey("InstallRoot", true);
-                if (temp2 == null)
+                var installRootKey = excelKey.OpenSubKey("InstallRoot", true);
+                if (installRootKey == null)
                 {
-                    temp2 = temp1.CreateSubKey("InstallRoot");
+                    installRootKey = excelKey.CreateSubKey("InstallRoot");
                 }
-                temp2.SetValue("Path", excelExePath);
+                installRootKey.SetValue("Path", excelExePath);
 
-                temp.Close();
-                temp.Dispose();
-                temp1.Close();
-                temp1.Dispose();
-                temp2.Close();
-                temp2.Dispose();
-                localKey.Close();
-                localKey.Dispose();
+                versionKey.Close();
+                versionKey.Dispose();
+                excelKey.Close();
+                excelKey.Dispose();
+                installRootKey.Close();
+                installRootKey.Dispose();
+                officeKey.Close();
+                officeKey.Dispose();
 
                 Registry.LocalMachine.Close();
             }

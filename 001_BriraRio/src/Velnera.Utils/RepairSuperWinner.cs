@@ -391,16 +391,16 @@ namespace Velnera.Utils
         {
             try
             {
-                foreach (var list in _listSuperWinner.Union(_listVelneRa))
+                foreach (var classInfo in _listSuperWinner.Union(_listVelneRa))
                 {
-                    var reg = Registry.ClassesRoot.CreateSubKey(list.ProgId);
-                    reg.SetValue("", list.ClassName);
+                    var reg = Registry.ClassesRoot.CreateSubKey(classInfo.ProgId);
+                    reg.SetValue("", classInfo.ClassName);
                     reg = reg.CreateSubKey("CLSID");
                     if (reg == null)
                     {
                         continue;
                     }
-                    reg.SetValue("", list.ClsId);
+                    reg.SetValue("", classInfo.ClsId);
                     reg.Close();
                 }
             }
@@ -415,9 +415,9 @@ namespace Velnera.Utils
         {
             try
             {
-                foreach (var list in _listSuperWinner.Union(_listVelneRa))
+                foreach (var classInfo in _listSuperWinner.Union(_listVelneRa))
                 {
-                    Registry.ClassesRoot.DeleteSubKeyTree(list.ProgId, false);
+                    Registry.ClassesRoot.DeleteSubKeyTree(classInfo.ProgId, false);
                 }
             }
             catch (Exception ex)
@@ -440,7 +440,7 @@ namespace Velnera.Utils
             var version = asmName.Version.ToString();
             var codeBase = asmName.CodeBase;
             var runtimeVersion = asm.ImageRuntimeVersion;
-            foreach (var list in _listSuperWinner.Union(_listVelneRa))
+            foreach (var classInfo in _listSuperWinner.Union(_listVelneRa))
             {
                 try
                 {
@@ -449,15 +449,15 @@ namespace Velnera.Utils
                     {
                         continue;
                     }
-                    var classReg = hkeyCom.CreateSubKey(list.ClsId);
-                    classReg.SetValue("", list.ProgId);
+                    var classReg = hkeyCom.CreateSubKey(classInfo.ClsId);
+                    classReg.SetValue("", classInfo.ProgId);
                     var hkeyInstallCat = classReg.CreateSubKey("Implemented Categories");
                     hkeyInstallCat.CreateSubKey("{62C8FE65-4EBB-45e7-B440-6E39B2CDBF29}");
                     hkeyInstallCat.Close();
                     var hkeyInProcServer = classReg.CreateSubKey("InprocServer32");
                     hkeyInProcServer.SetValue("", "mscoree.dll");
                     hkeyInProcServer.SetValue("Assembly", fullName);
-                    hkeyInProcServer.SetValue("Class", list.ClassName);
+                    hkeyInProcServer.SetValue("Class", classInfo.ClassName);
                     hkeyInProcServer.SetValue("CodeBase", codeBase);
                     hkeyInProcServer.SetValue("RuntimeVersion", runtimeVersion);
                     hkeyInProcServer.SetValue("ThreadingModel", "Both");
@@ -472,13 +472,13 @@ namespace Velnera.Utils
                     }
                     var hkeyVersion = hkeyInProcServer.CreateSubKey(version);
                     hkeyVersion.SetValue("Assembly", fullName);
-                    hkeyVersion.SetValue("Class", list.ClassName);
+                    hkeyVersion.SetValue("Class", classInfo.ClassName);
                     hkeyVersion.SetValue("CodeBase", codeBase);
                     hkeyVersion.SetValue("RuntimeVersion", runtimeVersion);
                     hkeyVersion.Close();
                     hkeyInProcServer.Close();
                     var hkeyProgId = classReg.CreateSubKey("ProgId");
-                    hkeyProgId.SetValue("", list.ProgId);
+                    hkeyProgId.SetValue("", classInfo.ProgId);
                     hkeyProgId.Close();
                     classReg.Close();
 
@@ -502,9 +502,9 @@ namespace Velnera.Utils
                 {
                     return;
                 }
-                foreach (var list in _listSuperWinner.Union(_listVelneRa))
+                foreach (var classInfo in _listSuperWinner.Union(_listVelneRa))
                 {
-                    classReg.DeleteSubKeyTree(list.ClsId,false);
+                    classReg.DeleteSubKeyTree(classInfo.ClsId,false);
                 }
                 classReg.Close();
             }
@@ -565,9 +565,9 @@ namespace Velnera.Utils
                 string returnValue = string.Empty;
                 try
                 {
-                    using (var UsersReg = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, view))
+                    using (var currentUserKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, view))
                     {
-                        var key = UsersReg.OpenSubKey(WPS_KEY, true);
+                        var key = currentUserKey.OpenSubKey(WPS_KEY, true);
                         if (key != null)
                         {
                             returnValue = key.GetValue("AppComponentMode")?.ToString();
@@ -597,8 +597,8 @@ namespace Velnera.Utils
             {
                 DisableKingSoftAddin(Registry.CurrentUser);
                 DisableKingSoftAddin(Registry.LocalMachine);
-                var classes = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-                DisableKingSoftAddin(classes);
+                var localMachine32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                DisableKingSoftAddin(localMachine32);
             }
             catch (Exception ex)
             {
