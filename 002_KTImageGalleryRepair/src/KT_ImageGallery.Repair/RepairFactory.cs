@@ -61,9 +61,9 @@ namespace Velnera.Utils
         public static bool Install()
         {
             bool isOK = false;
-            using (RepairFactory fatory = new RepairFactory())
+            using (RepairFactory factory = new RepairFactory())
             {
-                using (RepairInstall install = fatory.CreateRepair())
+                using (RepairInstall install = factory.CreateRepair())
                 {
                     isOK = install.Install();
                 }

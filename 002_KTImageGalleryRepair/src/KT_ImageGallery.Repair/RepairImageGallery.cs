@@ -54,19 +54,19 @@ namespace Velnera.Utils
         {
             try
             {
-                RegistryKey reg = Registry.LocalMachine;
-                RegistryKey SoftwareKeyW = reg.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Lsa\FipsAlgorithmPolicy", RegistryKeyPermissionCheck.ReadWriteSubTree);
-                if (SoftwareKeyW != null)
+                RegistryKey localMachine = Registry.LocalMachine;
+                RegistryKey fipsKey = localMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Lsa\FipsAlgorithmPolicy", RegistryKeyPermissionCheck.ReadWriteSubTree);
+                if (fipsKey != null)
                 {
-                    object flag = SoftwareKeyW.GetValue("Enabled");
+                    object flag = fipsKey.GetValue("Enabled");
                     if (flag == null || flag.ToString() != "0")
                     {
-                        SoftwareKeyW.SetValue("Enabled", 0);
+                        fipsKey.SetValue("Enabled", 0);
                     }
-                    SoftwareKeyW.Close();
-                    SoftwareKeyW.Dispose();
+                    fipsKey.Close();
+                    fipsKey.Dispose();
                 }
-                reg.Close();
+                localMachine.Close();
             }
             catch (Exception)
             {

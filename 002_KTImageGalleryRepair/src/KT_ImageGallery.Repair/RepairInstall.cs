@@ -99,36 +99,36 @@ namespace Velnera.Utils
             try
             {
                 string regPath = @"MIME";
-                RegistryKey HKCR = Registry.ClassesRoot.OpenSubKey(regPath, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
-                if (HKCR == null)
-                    HKCR = Registry.ClassesRoot.CreateSubKey(regPath);
-                HKCR.Close();
+                RegistryKey mimeKey = Registry.ClassesRoot.OpenSubKey(regPath, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+                if (mimeKey == null)
+                    mimeKey = Registry.ClassesRoot.CreateSubKey(regPath);
+                mimeKey.Close();
 
                 regPath = @"MIME\Database";
-                HKCR = Registry.ClassesRoot.OpenSubKey(regPath, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
-                if (HKCR == null)
-                    HKCR = Registry.ClassesRoot.CreateSubKey(regPath);
-                HKCR.Close();
+                mimeKey = Registry.ClassesRoot.OpenSubKey(regPath, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+                if (mimeKey == null)
+                    mimeKey = Registry.ClassesRoot.CreateSubKey(regPath);
+                mimeKey.Close();
 
                 regPath = @"MIME\Database\Content Type";
-                HKCR = Registry.ClassesRoot.OpenSubKey(regPath, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
-                if (HKCR == null)
-                    HKCR = Registry.ClassesRoot.CreateSubKey(regPath);
-                HKCR.Close();
+                mimeKey = Registry.ClassesRoot.OpenSubKey(regPath, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+                if (mimeKey == null)
+                    mimeKey = Registry.ClassesRoot.CreateSubKey(regPath);
+                mimeKey.Close();
 
                 regPath = @"MIME\Database\Content Type\application/x-autocad";
-                HKCR = Registry.ClassesRoot.OpenSubKey(regPath, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
-                if (HKCR == null)
+                mimeKey = Registry.ClassesRoot.OpenSubKey(regPath, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+                if (mimeKey == null)
                 {
-                    HKCR = Registry.ClassesRoot.CreateSubKey(regPath);
-                    HKCR.SetValue("Extension", ".dwg");
+                    mimeKey = Registry.ClassesRoot.CreateSubKey(regPath);
+                    mimeKey.SetValue("Extension", ".dwg");
                 }
-                else if (HKCR.GetValue("Extension") == null || HKCR.GetValue("Extension").ToString().ToLower() != ".dwg")
+                else if (mimeKey.GetValue("Extension") == null || mimeKey.GetValue("Extension").ToString().ToLower() != ".dwg")
                 {
-                    HKCR = Registry.ClassesRoot.OpenSubKey(regPath, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.WriteKey);
-                    HKCR.SetValue("Extension", ".dwg");
+                    mimeKey = Registry.ClassesRoot.OpenSubKey(regPath, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.WriteKey);
+                    mimeKey.SetValue("Extension", ".dwg");
                 }
-                HKCR.Close();
+                mimeKey.Close();
 
             }
             catch (Exception)
@@ -146,11 +146,11 @@ namespace Velnera.Utils
                 WriteInstallPath(Registry.CurrentUser, keyName, description);
                 WriteInstallPath(Registry.LocalMachine, keyName, description);
 
-                RegistryKey KTWow6432 = RegistryKey.OpenBaseKey(
+                RegistryKey localMachine32 = RegistryKey.OpenBaseKey(
                                    RegistryHive.LocalMachine,
                                    RegistryView.Registry32
                                );
-                WriteInstallPath(KTWow6432, keyName, description);
+                WriteInstallPath(localMachine32, keyName, description);
             }
             catch (Exception)
             {
@@ -162,23 +162,23 @@ namespace Velnera.Utils
             if (root == null)
                 return;
 
-            var codeBase = Assembly.GetExecutingAssembly().Location;
-            var installPath = Path.GetDirectoryName(codeBase);
+            var assemblyPath = Assembly.GetExecutingAssembly().Location;
+            var installPath = Path.GetDirectoryName(assemblyPath);
             installPath = installPath.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar);
 
-            RegistryKey softWareKey = root.OpenSubKey("SOFTWARE", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.WriteKey);
-            if (softWareKey != null)
+            RegistryKey softwareKey = root.OpenSubKey("SOFTWARE", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.WriteKey);
+            if (softwareKey != null)
             {
-                RegistryKey ktKey = softWareKey.OpenSubKey("VelneRa", true);
-                if (ktKey == null)
+                RegistryKey velneRaKey = softwareKey.OpenSubKey("VelneRa", true);
+                if (velneRaKey == null)
                 {
-                    ktKey = softWareKey.CreateSubKey("VelneRa", RegistryKeyPermissionCheck.ReadWriteSubTree);
+                    velneRaKey = softwareKey.CreateSubKey("VelneRa", RegistryKeyPermissionCheck.ReadWriteSubTree);
                 }
-                RegistryKey key = ktKey.OpenSubKey(keyName, true);
+                RegistryKey key = velneRaKey.OpenSubKey(keyName, true);
 
                 if (key == null)
                 {
-                    key = ktKey.CreateSubKey(keyName, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                    key = velneRaKey.CreateSubKey(keyName, RegistryKeyPermissionCheck.ReadWriteSubTree);
                 }
                 object regInstallPath = key.GetValue("INSTALLPATH");
 
@@ -197,9 +197,9 @@ namespace Velnera.Utils
                     key.SetValue("INSTALLPATH", installPath);
                 }
 
-                softWareKey.Close();
+                softwareKey.Close();
 
-                softWareKey.Dispose();
+                softwareKey.Dispose();
             }
 
             root.Close();
@@ -212,11 +212,11 @@ namespace Velnera.Utils
                 DeleteInstallPath(Registry.CurrentUser, keyName);
                 DeleteInstallPath(Registry.LocalMachine, keyName);
 
-                RegistryKey KTWow6432 = RegistryKey.OpenBaseKey(
+                RegistryKey localMachine32 = RegistryKey.OpenBaseKey(
                                    RegistryHive.LocalMachine,
                                    RegistryView.Registry32
                                );
-                DeleteInstallPath(KTWow6432, keyName);
+                DeleteInstallPath(localMachine32, keyName);
             }
             catch (Exception)
             {
@@ -228,18 +228,18 @@ namespace Velnera.Utils
             if (root == null)
                 return;
 
-            RegistryKey softWareKey = root.OpenSubKey("SOFTWARE", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.WriteKey);
-            if (softWareKey != null)
+            RegistryKey softwareKey = root.OpenSubKey("SOFTWARE", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.WriteKey);
+            if (softwareKey != null)
             {
-                RegistryKey ktKey = softWareKey.OpenSubKey("VelneRa", true);
-                if (ktKey != null)
+                RegistryKey velneRaKey = softwareKey.OpenSubKey("VelneRa", true);
+                if (velneRaKey != null)
                 {
-                    ktKey.DeleteSubKeyTree(keyName, false);
+                    velneRaKey.DeleteSubKeyTree(keyName, false);
                 }
 
-                softWareKey.Close();
+                softwareKey.Close();
 
-                softWareKey.Dispose();
+                softwareKey.Dispose();
             }
 
             root.Close();

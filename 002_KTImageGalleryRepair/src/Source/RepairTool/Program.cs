@@ -21,9 +21,9 @@ namespace RepairTool
             if (args.Length == 1 && args[0].Trim().Trim(new[]{ '-'}).ToUpper()=="XP")
             {
                 //结束正在运行的后台进程
-                foreach (var pp in Process.GetProcessesByName("DwgGrillTool"))
+                foreach (var process in Process.GetProcessesByName("DwgGrillTool"))
                 {
-                    pp.Kill();
+                    process.Kill();
                 }
 
                 InstallUtils.Install();
