@@ -74,7 +74,7 @@ namespace Velnera.Base.WebView
         /// <returns></returns>
         public static string GetInstallPath(string strRegLocation)
         {
-            var strInstallLocation = (string)null;
+            string strInstallLocation = null;
             string strRegLocationKey = "Software\\" + strRegLocation;
             var localKey = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry32);
             var regKey = localKey.OpenSubKey(strRegLocationKey);

@@ -18,18 +18,18 @@ namespace BrowserSubprocess {
 
             string version = "3.3239.1723.0";
             string bit = Chromium.CfxRuntime.PlatformArch == Chromium.CfxPlatformArch.X86 ? "x86" : "x64";
-            string LibCefDir = OtherUtils.GetCefPath(version, bit);
-            if (string.IsNullOrEmpty(LibCefDir) || !Directory.Exists(LibCefDir)) LibCefDir = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), $"cef");
+            string libCefDir = OtherUtils.GetCefPath(version, bit);
+            if (string.IsNullOrEmpty(libCefDir) || !Directory.Exists(libCefDir)) libCefDir = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "cef");
 
-            Bootstrap.LibCefDir = LibCefDir;
-            Bootstrap.LocalesDir = Path.GetFullPath(Path.Combine(LibCefDir, "Resources/locales"));
-            Bootstrap.ResourcesDir = Path.GetFullPath(Path.Combine(LibCefDir, @"Resources"));
+            Bootstrap.LibCefDir = libCefDir;
+            Bootstrap.LocalesDir = Path.GetFullPath(Path.Combine(libCefDir, "Resources/locales"));
+            Bootstrap.ResourcesDir = Path.GetFullPath(Path.Combine(libCefDir, @"Resources"));
 
 
             if (Bootstrap.Load(settings =>
             {
                 settings.LogSeverity = Chromium.CfxLogSeverity.Disable;
-                settings.LogFile = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), $"Logs/CefGlue.log"));
+                settings.LogFile = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Logs/CefGlue.log"));
                 settings.Locale = "zh-CN";
                 settings.CachePath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"Cache\"));
 
