@@ -300,14 +300,13 @@ namespace ValneRio
 
         private static CollectInfo CreateCollectInfo()
         {
-            CollectInfo info = new CollectInfo()
+            return new CollectInfo()
             {
                 guid = _guid,
                 soft_info = _softInfo,
                 user_info = _userInfo,
                 pid = _pid
             };
-            return info;
         }
 
         private static Task<ResponseInfo> DoCollect(CollectInfo info, bool dump = false)
@@ -334,8 +333,7 @@ namespace ValneRio
         {
             try
             {
-                var task = HttpRequest.PostAsync(CollectBatchUrl, null, info, true);
-                return task;
+                return HttpRequest.PostAsync(CollectBatchUrl, null, info, true);
             }
             catch (Exception)
             {

@@ -98,13 +98,13 @@ namespace ValneRio.Utils
         /// </summary>  
         public static string SHA256Hash(string data)
         {
-            byte[] SHA256Data = Encoding.UTF8.GetBytes(data);
-            byte[] Hashdata = SHA256.Create().ComputeHash(SHA256Data);
+            byte[] bytes = Encoding.UTF8.GetBytes(data);
+            byte[] hash = SHA256.Create().ComputeHash(bytes);
 
             StringBuilder sb = new StringBuilder();
-            for (int i = 0; i < Hashdata.Length; i++)
+            for (int i = 0; i < hash.Length; i++)
             {
-                sb.Append(Hashdata[i].ToString("X2"));
+                sb.Append(hash[i].ToString("X2"));
             }
             return sb.ToString();
         }
@@ -113,16 +113,14 @@ namespace ValneRio.Utils
         public static string GetMD5String(string str)
         {
             var md5 = MD5.Create();
-            byte[] s = Encoding.UTF8.GetBytes(str);
-            byte[] t = md5.ComputeHash(s);
-            return GetbyteToString(t);
+            byte[] bytes = Encoding.UTF8.GetBytes(str);
+            return GetbyteToString(md5.ComputeHash(bytes));
         }
 
         public static string GetMD5String(string str, HashAlgorithm hash)
         {
-            byte[] s = Encoding.UTF8.GetBytes(str);
-            byte[] t = hash.ComputeHash(s);
-            return GetbyteToString(t);
+            byte[] bytes = Encoding.UTF8.GetBytes(str);
+            return GetbyteToString(hash.ComputeHash(bytes));
         }
 
         public static string GetMD5FromFile(string path)
@@ -139,12 +137,12 @@ namespace ValneRio.Utils
 
         private static string GetbyteToString(byte[] data)
         {
-            var pwd = new StringBuilder();
+            var hex = new StringBuilder();
             for (int i = 0; i < data.Length; i++)
             {
-                pwd.Append(data[i].ToString("x2"));
+                hex.Append(data[i].ToString("x2"));
             }
-            return pwd.ToString();
+            return hex.ToString();
         }
     }
 }
