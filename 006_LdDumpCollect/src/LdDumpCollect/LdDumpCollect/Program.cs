@@ -45,13 +45,13 @@ namespace LdDumpCollect
 			{
 				try
 				{
-					byte[] array = File.ReadAllBytes(dumpFilePath);
-					string dumpPID = GetDumpPID(array);
+					byte[] dumpFileContent = File.ReadAllBytes(dumpFilePath);
+					string dumpPID = GetDumpPID(dumpFileContent);
 					if (!string.IsNullOrEmpty(dumpPID) && !string.IsNullOrEmpty(infoItem.pid) && infoItem.pid != dumpPID)
 					{
 						break;
 					}
-					infoItem.operator_info.data = Convert.ToBase64String(array);
+					infoItem.operator_info.data = Convert.ToBase64String(dumpFileContent);
 					HttpRequest.Post(CollectBatchUrl, null, collectBatchInfo, true);
 					break;
 				}
@@ -119,10 +119,10 @@ namespace LdDumpCollect
 				{
 					return text;
 				}
-				string[] array = File.ReadAllLines(logPath, Encoding.Default);
-				for (int i = beginLine; i < array.Length; i++)
+				string[] lines = File.ReadAllLines(logPath, Encoding.Default);
+				for (int i = beginLine; i < lines.Length; i++)
 				{
-					text = text + array[i] + "\n";
+					text = text + lines[i] + "\n";
 				}
 				return text;
 			}
@@ -139,19 +139,18 @@ namespace LdDumpCollect
 
 		private static string GetDumpPID(byte[] dumpFileContent)
 		{
-			byte[] array = dumpFileContent;
-			GCHandle gCHandle = GCHandle.Alloc(array, GCHandleType.Pinned);
+			GCHandle handle = GCHandle.Alloc(dumpFileContent, GCHandleType.Pinned);
 			try
 			{
-				IntPtr BaseOfDump = gCHandle.AddrOfPinnedObject();
-				IntPtr Dir;
-				IntPtr StreamPointer;
-				uint StreamSize;
-				if (!MiniDumpReadDumpStream(BaseOfDump, MiscInfoStream, out Dir, out StreamPointer, out StreamSize))
+				IntPtr baseOfDump = handle.AddrOfPinnedObject();
+				IntPtr dir;
+				IntPtr streamPointer;
+				uint streamSize;
+				if (!MiniDumpReadDumpStream(baseOfDump, MiscInfoStream, out dir, out streamPointer, out streamSize))
 				{
 					return null;
 				}
-				MINIDUMP_MISC_INFO miscInfo = PtrToStructure<MINIDUMP_MISC_INFO>(StreamPointer);
+				MINIDUMP_MISC_INFO miscInfo = PtrToStructure<MINIDUMP_MISC_INFO>(streamPointer);
 				if ((miscInfo.Flags1 & 1u) != 0)
 				{
 					return miscInfo.ProcessId.ToString();
@@ -159,7 +158,7 @@ namespace LdDumpCollect
 			}
 			finally
 			{
-				gCHandle.Free();
+				handle.Free();
 			}
 			return null;
 		}
