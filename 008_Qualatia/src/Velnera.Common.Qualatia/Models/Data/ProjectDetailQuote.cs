@@ -110,7 +110,7 @@ namespace Velnera.Common.Qualatia.Models.Data
             get { return _taxPrice; }
             set
             {
-                value = Math.Round(value, 6, MidpointRounding.AwayFromZero); ;
+                value = Math.Round(value, 6, MidpointRounding.AwayFromZero);
                 _taxPrice = value;
             }
         }
@@ -134,7 +134,7 @@ namespace Velnera.Common.Qualatia.Models.Data
             get { return _discountRate; }
             set
             {
-                value = (float)Math.Round((double)value, 2, MidpointRounding.AwayFromZero);
+                value = (float)Math.Round(value, 2, MidpointRounding.AwayFromZero);
                 _discountRate = value;
             }
         }
