@@ -146,23 +146,23 @@ namespace Velnera.Dhub.Template
 
         string InitalizeModelComBox()
         {
-            string s = "";
+            string line = "";
             StringBuilder modelComboxContent = new StringBuilder();
             try
             {
                 StreamReader sr = new StreamReader(Path.Combine(SsoOtherUtils.InstallPath, string.Format("Dic{0}model.dic", Path.DirectorySeparatorChar)));
-                while (s != null)
+                while (line != null)
                 {
-                    s = sr.ReadLine();
-                    if (s != null)
+                    line = sr.ReadLine();
+                    if (line != null)
                     {
                         if (modelComboxContent.Length == 0)
                         {
-                            modelComboxContent = new StringBuilder("[\"" + s + "\" ");
+                            modelComboxContent = new StringBuilder("[\"" + line + "\" ");
                         }
                         else
                         {
-                            modelComboxContent.Append(",\"" + s + "\" ");
+                            modelComboxContent.Append(",\"" + line + "\" ");
                         }
                     }
                 }
