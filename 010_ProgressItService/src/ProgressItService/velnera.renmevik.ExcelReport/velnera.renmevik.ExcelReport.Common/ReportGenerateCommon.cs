@@ -347,7 +347,7 @@ namespace velnera.renmevik.ExcelReport.Common
                 throw new Exception("下载模板文件时，模板文件名或远程路径不能为空！");
             }
             string tempKey = "." + Guid.NewGuid();
-            var downloadFileName = System.IO.Path.Combine(OtherUtils2.InstallPath, templateFileName);
+            var downloadFileName = System.IO.Path.Combine(OtherUtils.InstallPath, templateFileName);
             var tempFileName = downloadFileName + tempKey;
             bool downloadSuccess = false;
             using (WebClient wc = new WebClient())
@@ -645,14 +645,14 @@ namespace velnera.renmevik.ExcelReport.Common
             activeSheetName = null;
             try
             {
-                string tempPath = Path.Combine(OtherUtils2.InstallPath, "TempData");
+                string tempPath = Path.Combine(OtherUtils.InstallPath, "TempData");
                 if (!Directory.Exists(tempPath))
                 {
                     Directory.CreateDirectory(tempPath);
                 }
-                var targetXml = Path.Combine(OtherUtils2.InstallPath, "TempData", Guid.NewGuid().ToString() + ".myxml");
+                var targetXml = Path.Combine(OtherUtils.InstallPath, "TempData", Guid.NewGuid().ToString() + ".myxml");
                 var newExcelName = Guid.NewGuid() + ".xlsx";
-                var targetExcelDir = Path.Combine(OtherUtils2.InstallPath, "TempData", newExcelName);
+                var targetExcelDir = Path.Combine(OtherUtils.InstallPath, "TempData", newExcelName);
                 string dynamicXlsx = "TempData\\" + newExcelName;
                 string targetXlsx, sourceXlsx;
                 bool fontLibrarySet;

@@ -203,7 +203,7 @@ namespace velnera.renmevik.ExcelReport.Common
                 var xmlNode = xmlDocument.SelectSingleNode("//@template");
                 if (xmlNode != null)
                 {
-                    templateXlsx = Path.Combine(OtherUtils2.InstallPath, xmlNode.Value ?? string.Empty);
+                    templateXlsx = Path.Combine(OtherUtils.InstallPath, xmlNode.Value ?? string.Empty);
                     if (!string.IsNullOrEmpty(updateTemplateExcelPath))//如果传入需要修改的文件名，将设置回执单的文件名
                     {
                         xmlNode.Value = updateTemplateExcelPath;
@@ -282,7 +282,7 @@ namespace velnera.renmevik.ExcelReport.Common
                 var xmlDocument = new XmlDocument();
                 xmlDocument.XmlResolver = null;
                 xmlDocument.Load(xmlPath);
-                templateXlsx = Path.Combine(OtherUtils2.InstallPath,
+                templateXlsx = Path.Combine(OtherUtils.InstallPath,
                   xmlDocument.SelectSingleNode("//@template")?.Value ?? string.Empty);
 
                 //移除多余的工作表.
@@ -344,9 +344,9 @@ namespace velnera.renmevik.ExcelReport.Common
             }
             if (element.Name.Equals(elementName))
             {
-                if (element is XmlElement xmlelment)
+                if (element is XmlElement xmlElement)
                 {
-                    finds.Add(xmlelment);
+                    finds.Add(xmlElement);
                 }
             }
 

@@ -84,7 +84,7 @@ namespace velnera.renmevik.ExcelReport.Common
         private void SetTemplateSheetMatrix()
         {
 
-            var find = TemplateHelper.GetElementByAttributeValue(TemplateXmlPath, "Sheet", "name", SheetName);
+            var find = TemplateHelper.GetElementByAttributeValue(TemplateXmlPath, TemplateHelper.Sheet, TemplateHelper.Name, SheetName);
             SetTemplateSheetMatrix(find);
 
         }
@@ -98,7 +98,7 @@ namespace velnera.renmevik.ExcelReport.Common
             if (find != null)
             {
                 var xmlTables = new List<XmlElement>();
-                TemplateHelper.GetElement(find, "Table", xmlTables);
+                TemplateHelper.GetElement(find, TemplateHelper.Table, xmlTables);
                 if (xmlTables.Count > 0)
                 {
                     foreach (var table in xmlTables)
@@ -317,7 +317,7 @@ namespace velnera.renmevik.ExcelReport.Common
         {
             try
             {
-                XmlElement table = TemplateHelper.GetElementByAttributeValue(TemplateXmlPath, TemplateHelper.Table, "source", tableName);
+                XmlElement table = TemplateHelper.GetElementByAttributeValue(TemplateXmlPath, TemplateHelper.Table, TemplateHelper.TableSource, tableName);
                 if (table == null)
                 {
                     return null;

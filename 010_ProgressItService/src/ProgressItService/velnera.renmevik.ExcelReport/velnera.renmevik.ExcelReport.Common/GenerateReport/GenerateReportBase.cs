@@ -60,9 +60,9 @@ namespace velnera.renmevik.ExcelReport.Common
             this.Workbook = wb ?? Globals.ThisAddIn.Application.ActiveWorkbook;
             ScmDatas = scmDatas ?? Globals.ThisAddIn.GetSCMDATA_Sync(Workbook);
 
-            if (ScmDatas?.Tables.Count > 0 && ScmDatas.Tables.Contains("T_ProjectInfo"))
+            if (ScmDatas?.Tables.Count > 0 && ScmDatas.Tables.Contains(ProjectInfo))
             {
-                var project = ScmDatas.Tables["T_ProjectInfo"].Rows[0];
+                var project = ScmDatas.Tables[ProjectInfo].Rows[0];
                 this.ProjectName = project[ConstProjectName]?.ToString() ?? string.Empty;
             }
         }
@@ -164,7 +164,7 @@ namespace velnera.renmevik.ExcelReport.Common
             {
                 if (string.IsNullOrEmpty(_templateXml))
                 {
-                    _templateXml = string.IsNullOrEmpty(TemplateFolder) ? Path.Combine(OtherUtils2.InstallPath, TemplateXmlName) : Path.Combine(OtherUtils2.InstallPath, TemplateFolder, TemplateXmlName);
+                    _templateXml = string.IsNullOrEmpty(TemplateFolder) ? Path.Combine(OtherUtils.InstallPath, TemplateXmlName) : Path.Combine(OtherUtils.InstallPath, TemplateFolder, TemplateXmlName);
                     TemplateSheetMatrixs = this.GetTemplateSheets(_templateXml);
                 }
 
@@ -189,7 +189,7 @@ namespace velnera.renmevik.ExcelReport.Common
             {
                 if (string.IsNullOrEmpty(_templateExcel))
                 {
-                    _templateExcel = string.IsNullOrEmpty(TemplateFolder) ? Path.Combine(OtherUtils2.InstallPath, TemplateExcelName) : Path.Combine(OtherUtils2.InstallPath, TemplateFolder, TemplateExcelName);
+                    _templateExcel = string.IsNullOrEmpty(TemplateFolder) ? Path.Combine(OtherUtils.InstallPath, TemplateExcelName) : Path.Combine(OtherUtils.InstallPath, TemplateFolder, TemplateExcelName);
                 }
 
                 return _templateExcel;
@@ -268,7 +268,7 @@ namespace velnera.renmevik.ExcelReport.Common
                     return false;
                 }
 
-                if (this.ScmDatas == null || !this.ScmDatas.Tables.Contains("T_ProjectInfo"))
+                if (this.ScmDatas == null || !this.ScmDatas.Tables.Contains(ProjectInfo))
                 {
                     MessageBox.Show(ReportInExcel, "警告", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
                     return false;
@@ -395,16 +395,15 @@ namespace velnera.renmevik.ExcelReport.Common
             var xmlDoc = new XmlDocument() { XmlResolver = null };
             xmlDoc.Load(xmlPath);
             var sheets = new List<XmlElement>();
-            TemplateHelper.GetElement(xmlDoc, "Sheet", sheets);
+            TemplateHelper.GetElement(xmlDoc, TemplateHelper.Sheet, sheets);
             if (sheets.Count > 0)
             {
                 foreach (var sheet in sheets)
                 {
-                    var name = sheet.GetAttribute("name");
+                    var name = sheet.GetAttribute(TemplateHelper.Name);
                     if (string.IsNullOrEmpty(name)) continue;
                     if (dict.ContainsKey(name)) continue;
-                    var tmp = new TemplateSheetMatrix(xmlPath, sheet, name);
-                    dict.Add(name, tmp);
+                    dict.Add(name, new TemplateSheetMatrix(xmlPath, sheet, name));
                 }
             }
             return dict;

@@ -18,7 +18,7 @@ namespace velnera.renmevik.ExcelReport.Common
         /// <summary>
         /// 便于其它程序引用Column使用，留下中文转用字段
         /// </summary>
-        private List<Tuple<string, Type>> _types;
+        private List<Tuple<string, Type>> _columnNames;
         /// <summary>
         /// 记录每个Item对象的索引
         /// <param name="<int">行号</param>
@@ -28,7 +28,7 @@ namespace velnera.renmevik.ExcelReport.Common
         public Matrix()
         {
             _items = new List<MatrixItem>();
-            _types = new List<Tuple<string, Type>>();
+            _columnNames = new List<Tuple<string, Type>>();
             Rows = new Dictionary<int, List<MatrixItem>>();
         }
 
@@ -38,7 +38,7 @@ namespace velnera.renmevik.ExcelReport.Common
         }
         public Matrix(string name, List<Tuple<string, Type>> columnNames) : this(name)
         {
-            _types = columnNames;
+            _columnNames = columnNames;
 
         }
         public Matrix(string name, List<string> columnNames) : this(name)
@@ -48,7 +48,7 @@ namespace velnera.renmevik.ExcelReport.Common
                 foreach (var col in columnNames)
                 {
 
-                    this._types.Add(new Tuple<string, Type>(col, typeof(string)));
+                    this._columnNames.Add(new Tuple<string, Type>(col, typeof(string)));
                 }
             }
         }
@@ -69,7 +69,7 @@ namespace velnera.renmevik.ExcelReport.Common
                 }
                 for (int i = 1; i <= columnCount; i++)
                 {
-                    _types.Add(new Tuple<string, Type>(string.Format(fieldFormat, (i)), type));
+                    _columnNames.Add(new Tuple<string, Type>(string.Format(fieldFormat, (i)), type));
                 }
             }
         }
@@ -84,7 +84,7 @@ namespace velnera.renmevik.ExcelReport.Common
         /// <summary>
         /// 矩阵列名称，一般为数据表中列名称，可选，若无将按照顺序从1开始添加
         /// </summary>
-        public List<Tuple<string, Type>> ColumnNames => _types;
+        public List<Tuple<string, Type>> ColumnNames => _columnNames;
 
         /// <summary>
         /// 矩阵具体数据项目

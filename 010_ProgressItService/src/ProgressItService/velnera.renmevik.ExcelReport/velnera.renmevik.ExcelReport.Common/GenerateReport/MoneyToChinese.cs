@@ -2,8 +2,6 @@ using System.Text;
 
 namespace velnera.renmevik.ExcelReport.Common
 {
-    using System.Text;
-
     public static class MoneyToChinese
     {
         // 中文大写数字
@@ -38,8 +36,8 @@ namespace velnera.renmevik.ExcelReport.Common
 
                 // 按从高位到低位的顺序，每四位为一组，用'万'/'亿'/'兆'等连接
                 // 组顺序: [低四位组, 中四位组, 高四位组...]
-                bool[] isZeroGroup = new bool[4]; // 防止越界
-                for (int group = 0; group < 4; group++)
+                bool[] isZeroGroup = new bool[BigUnit.Length]; // 防止越界
+                for (int group = 0; group < BigUnit.Length; group++)
                 {
                     int start = len - (group + 1) * 4;
                     if (start < 0) start = 0;

@@ -5,7 +5,7 @@ using System.Reflection;
 
 namespace velnera.renmevik.ExcelReport.Common
 {
-    internal static class OtherUtils2
+    internal static class OtherUtils
     {
         private static string _installPath = "";
         public static string InstallPath
