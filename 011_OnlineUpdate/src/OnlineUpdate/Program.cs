@@ -22,8 +22,8 @@ namespace Updater
             try
             {
                 //判断是否打开过，如果多次打开则直接退出
-                Process[] pp = System.Diagnostics.Process.GetProcessesByName(System.Diagnostics.Process.GetCurrentProcess().ProcessName);
-                if (pp.Length > 1 || !IsConnected())
+                Process[] processes = System.Diagnostics.Process.GetProcessesByName(System.Diagnostics.Process.GetCurrentProcess().ProcessName);
+                if (processes.Length > 1 || !IsConnected())
                     return;
                 //ExWinner.dll.config
                 string configFile = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExWinner.dll.config");
@@ -44,7 +44,7 @@ namespace Updater
                     }
                 }
                 //设置超时时间
-                var timeDate = DateTime.Now;
+                var startTime = DateTime.Now;
 
                 FSLib.App.SimpleUpdater.Updater updater = FSLib.App.SimpleUpdater.Updater.Instance;
                 updater.Error += (s, e) => { Environment.Exit(0); };
@@ -67,7 +67,7 @@ namespace Updater
                     Thread.Sleep(1000);
                     if (!_startedUpdate)
                     {
-                        if (timeDate.AddMinutes(3) < DateTime.Now)
+                        if (startTime.AddMinutes(3) < DateTime.Now)
                             Environment.Exit(0);
                     }
                 }
@@ -133,8 +133,8 @@ namespace Updater
                 {
                     using (System.Net.NetworkInformation.Ping pingSender = new System.Net.NetworkInformation.Ping())
                     {
-                        PingReply replay = pingSender.Send("114.114.114.114");
-                        if (replay.Status != IPStatus.Success)
+                        PingReply reply = pingSender.Send("114.114.114.114");
+                        if (reply.Status != IPStatus.Success)
                         {
                             return false;
                         }
