@@ -231,29 +231,29 @@ namespace Velnera.Utils
             var software = root.OpenSubKey("SOFTWARE", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.WriteKey);
             if (software != null)
             {
-                var root2 = software.OpenSubKey("VelneRa", true);
-                if (root2 == null)
+                var velneRa = software.OpenSubKey("VelneRa", true);
+                if (velneRa == null)
                 {
-                    root2 = software.CreateSubKey("VelneRa", RegistryKeyPermissionCheck.ReadWriteSubTree);
+                    velneRa = software.CreateSubKey("VelneRa", RegistryKeyPermissionCheck.ReadWriteSubTree);
                 }
-                var key1 = root2.OpenSubKey(keyName, true);
-                if (key1 == null)
+                var key = velneRa.OpenSubKey(keyName, true);
+                if (key == null)
                 {
-                    key1 = root2.CreateSubKey(keyName, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                    key = velneRa.CreateSubKey(keyName, RegistryKeyPermissionCheck.ReadWriteSubTree);
                 }
-                var x = key1.GetValue("INSTALLPATH");
-                if (x != null)
+                var value = key.GetValue("INSTALLPATH");
+                if (value != null)
                 {
-                    if (installPath.ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar) != x.ToString().Trim().ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar))
+                    if (installPath.ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar) != value.ToString().Trim().ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar))
                     {
-                        key1.SetValue("Description", description);
-                        key1.SetValue("INSTALLPATH", installPath);
+                        key.SetValue("Description", description);
+                        key.SetValue("INSTALLPATH", installPath);
                     }
                 }
                 else
                 {
-                    key1.SetValue("Description", description);
-                    key1.SetValue("INSTALLPATH", installPath);
+                    key.SetValue("Description", description);
+                    key.SetValue("INSTALLPATH", installPath);
                 }
                 software.Close();
                 software.Dispose();
@@ -283,10 +283,10 @@ namespace Velnera.Utils
             var software = root.OpenSubKey("SOFTWARE", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.WriteKey);
             if (software != null)
             {
-                var root2 = software.OpenSubKey("VelneRa", true);
-                if (root2 != null)
+                var velneRa = software.OpenSubKey("VelneRa", true);
+                if (velneRa != null)
                 {
-                    root2.DeleteSubKeyTree(keyName, false);
+                    velneRa.DeleteSubKeyTree(keyName, false);
                 }
                 software.Close();
                 software.Dispose();
@@ -298,8 +298,8 @@ namespace Velnera.Utils
         {
             try
             {
-                var regKey = Registry.LocalMachine;
-                var key = regKey.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Lsa\FipsAlgorithmPolicy", RegistryKeyPermissionCheck.ReadWriteSubTree);
+                var localMachine = Registry.LocalMachine;
+                var key = localMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Lsa\FipsAlgorithmPolicy", RegistryKeyPermissionCheck.ReadWriteSubTree);
                 if (key != null)
                 {
                     var value = key.GetValue("Enabled");
@@ -310,7 +310,7 @@ namespace Velnera.Utils
                     key.Close();
                     key.Dispose();
                 }
-                regKey.Close();
+                localMachine.Close();
             }
             catch (Exception ex)
             {

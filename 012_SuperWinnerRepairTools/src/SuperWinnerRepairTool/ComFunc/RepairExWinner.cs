@@ -178,19 +178,19 @@ namespace Velnera.Utils
 
             if (string.IsNullOrEmpty(info.Bitness))
             {
-                RegistryKey office64Key = officeKey.OpenSubKey(valuename + @"\Outlook", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
-                if (office64Key != null && office64Key.GetValue("Bitness") != null)
+                RegistryKey outlookKey = officeKey.OpenSubKey(valuename + @"\Outlook", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+                if (outlookKey != null && outlookKey.GetValue("Bitness") != null)
                 {
-                    if (office64Key.GetValue("Bitness").ToString().ToLower() == "x86")
+                    if (outlookKey.GetValue("Bitness").ToString().ToLower() == "x86")
                     {
                         info.Bitness = "32";
                     }
-                    else if (office64Key.GetValue("Bitness").ToString().ToLower() == "x64")
+                    else if (outlookKey.GetValue("Bitness").ToString().ToLower() == "x64")
                     {
                         info.Bitness = "64";
                     }
-                    office64Key.Close();
-                    office64Key.Dispose();
+                    outlookKey.Close();
+                    outlookKey.Dispose();
                 }
             }
 
@@ -355,7 +355,7 @@ namespace Velnera.Utils
 
             foreach (ExcelInfo excelInfo in _listExcelInfo)
             {
-                if (WriteXllReg1(officeKey, excelInfo) && WriteXllReg2(officeKey, excelInfo))
+                if (WriteTrustedLocationReg(officeKey, excelInfo) && WriteOpenOptionReg(officeKey, excelInfo))
                 {
                     iRet = true;
                 }
@@ -373,7 +373,7 @@ namespace Velnera.Utils
         /// <param name="officeKey"></param>
         /// <param name="excelInfo"></param>
         /// <returns></returns>
-        private bool WriteXllReg1(RegistryKey officeKey, ExcelInfo excelInfo)
+        private bool WriteTrustedLocationReg(RegistryKey officeKey, ExcelInfo excelInfo)
         {
             try
             {
@@ -444,7 +444,7 @@ namespace Velnera.Utils
         /// <param name="officeKey"></param>
         /// <param name="excelInfo"></param>
         /// <returns></returns>
-        private bool WriteXllReg2(RegistryKey officeKey, ExcelInfo excelInfo)
+        private bool WriteOpenOptionReg(RegistryKey officeKey, ExcelInfo excelInfo)
         {
             try
             {
@@ -518,7 +518,7 @@ namespace Velnera.Utils
 
             foreach (ExcelInfo excelInfo in _listExcelInfo)
             {
-                if (DeletAllXllReg1(officeKey, excelInfo) && DeletAllXllReg2(officeKey, excelInfo))
+                if (DeleteTrustedLocationReg(officeKey, excelInfo) && DeleteOpenOptionReg(officeKey, excelInfo))
                 {
                     iRet = true;
                 }
@@ -536,7 +536,7 @@ namespace Velnera.Utils
         /// <param name="excelKey"></param>
         /// <param name="excelInfo"></param>
         /// <returns></returns>
-        private static bool DeletAllXllReg1(RegistryKey excelKey, ExcelInfo excelInfo)
+        private static bool DeleteTrustedLocationReg(RegistryKey excelKey, ExcelInfo excelInfo)
         {
             var result = false;
             try
@@ -586,7 +586,7 @@ namespace Velnera.Utils
         /// <param name="excelKey"></param>
         /// <param name="excelInfo"></param>
         /// <returns></returns>
-        private static bool DeletAllXllReg2(RegistryKey excelKey, ExcelInfo excelInfo)
+        private static bool DeleteOpenOptionReg(RegistryKey excelKey, ExcelInfo excelInfo)
         {
             bool result = false;
             try
@@ -622,7 +622,7 @@ namespace Velnera.Utils
                     }
                     val = val.ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
 
-                    if (EndsWithXll(val.ToString()))
+                    if (EndsWithXll(val))
                     {
                         rootKey.DeleteValue(valueName);
                         result = true;
@@ -1046,8 +1046,8 @@ namespace Velnera.Utils
 
             foreach (ExcelInfo excelInfo in _listExcelInfo)
             {
-                DelOtherXllReg1(officeKey, excelInfo);
-                DelOtherXllReg2(officeKey, excelInfo);
+                DelOtherTrustedLocationReg(officeKey, excelInfo);
+                DelOtherOpenOptionReg(officeKey, excelInfo);
             }
 
             officeKey.Close();
@@ -1055,7 +1055,7 @@ namespace Velnera.Utils
             Registry.CurrentUser.Close();
         }
 
-        private static void DelOtherXllReg1(RegistryKey excelKey, ExcelInfo excelInfo)
+        private static void DelOtherTrustedLocationReg(RegistryKey excelKey, ExcelInfo excelInfo)
         {
             try
             {
@@ -1077,9 +1077,9 @@ namespace Velnera.Utils
                             var path = tmpKey.GetValue("Path")?.ToString() ?? string.Empty; //  Location1路径
                             path = path.Trim().ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar);
 
-                            if (xllDir != path.ToString())
+                            if (xllDir != path)
                             {
-                                if (!Directory.Exists(path.ToString()) || File.Exists(Path.Combine(path.ToString(), "exwinner.xll")) || File.Exists(Path.Combine(path.ToString(), "exwinner64.xll")))
+                                if (!Directory.Exists(path) || File.Exists(Path.Combine(path, "exwinner.xll")) || File.Exists(Path.Combine(path, "exwinner64.xll")))
                                 {
                                     rootKey.DeleteSubKey(subKeyName, false);
                                 }
@@ -1099,7 +1099,7 @@ namespace Velnera.Utils
             }
         }
 
-        private static void DelOtherXllReg2(RegistryKey excelKey, ExcelInfo excelInfo)
+        private static void DelOtherOpenOptionReg(RegistryKey excelKey, ExcelInfo excelInfo)
         {
             try
             {
@@ -1191,18 +1191,18 @@ namespace Velnera.Utils
                     return;
                 }
 
-                RegistryKey localMachine = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Office", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
-                if (localMachine == null)
+                RegistryKey officeKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Office", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+                if (officeKey == null)
                 {
                     Registry.LocalMachine.Close();
                     return;
                 }
 
                 //目录是否存在，不存在则创建
-                RegistryKey excelVerKey = localMachine.OpenSubKey(excelKeyVersion, true);
+                RegistryKey excelVerKey = officeKey.OpenSubKey(excelKeyVersion, true);
                 if (excelVerKey == null)
                 {
-                    excelVerKey = localMachine.CreateSubKey(excelKeyVersion);
+                    excelVerKey = officeKey.CreateSubKey(excelKeyVersion);
                 }
 
                 RegistryKey excelInsRootKey = excelVerKey.OpenSubKey("Excel", true);
@@ -1225,8 +1225,8 @@ namespace Velnera.Utils
                 excelInsRootKey.Dispose();
                 excelInstallRootKey.Close();
                 excelInstallRootKey.Dispose();
-                localMachine.Close();
-                localMachine.Dispose();
+                officeKey.Close();
+                officeKey.Dispose();
                 Registry.LocalMachine.Close();
             }
             catch (Exception ex)
@@ -1287,22 +1287,22 @@ namespace Velnera.Utils
                 }
 
                 //构建一个新节点
-                XmlNode xn = myXMlDoc.CreateNode(XmlNodeType.Element, "dependency", myXMLElementNode.NamespaceURI);
+                XmlNode dependency = myXMlDoc.CreateNode(XmlNodeType.Element, "dependency", myXMLElementNode.NamespaceURI);
                 //将节点添加渎指定节点集合中
-                myXMLElementNode.AppendChild(xn);
+                myXMLElementNode.AppendChild(dependency);
                 //将注释添加到新节点之前
-                var xc = myXMlDoc.CreateComment(" 启用 Windows 公共控件和对话框的主题(Windows XP 和更高版本) ");
-                xn.ParentNode.InsertBefore(xc, xn);
+                var comment = myXMlDoc.CreateComment(" 启用 Windows 公共控件和对话框的主题(Windows XP 和更高版本) ");
+                dependency.ParentNode.InsertBefore(comment, dependency);
 
                 //构建一个新节点
-                XmlNode xn2 = myXMlDoc.CreateNode(XmlNodeType.Element, "dependentAssembly", myXMLElementNode.NamespaceURI);
+                XmlNode dependentAssembly = myXMlDoc.CreateNode(XmlNodeType.Element, "dependentAssembly", myXMLElementNode.NamespaceURI);
                 //将节点添加渎指定节点集合中
-                xn.AppendChild(xn2);
+                dependency.AppendChild(dependentAssembly);
 
-                XmlNode xn3 = myXMlDoc.CreateNode(XmlNodeType.Element, "assemblyIdentity", myXMLElementNode.NamespaceURI);
-                xn2.AppendChild(xn3);
+                XmlNode assemblyIdentity = myXMlDoc.CreateNode(XmlNodeType.Element, "assemblyIdentity", myXMLElementNode.NamespaceURI);
+                dependentAssembly.AppendChild(assemblyIdentity);
 
-                if (xn3 is XmlElement ele)
+                if (assemblyIdentity is XmlElement ele)
                 {
                     ele.SetAttribute("type", "win32");
                     ele.SetAttribute("name", "Microsoft.Windows.Common-Controls");

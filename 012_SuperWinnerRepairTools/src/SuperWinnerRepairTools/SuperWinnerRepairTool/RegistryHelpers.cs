@@ -29,12 +29,12 @@ namespace Velnera.Utils
             }
         }
 
-        public static RegistryKey SetRegistryKey(RegistryKey excelReg, string RegistryKey)
+        public static RegistryKey SetRegistryKey(RegistryKey excelReg, string subKey)
         {
-            var valKey = excelReg.CreateSubKey(RegistryKey);
+            var valKey = excelReg.CreateSubKey(subKey);
             if (valKey == null)
             {
-                valKey = excelReg.CreateSubKey(RegistryKey);
+                valKey = excelReg.CreateSubKey(subKey);
             }
             return valKey;
         }

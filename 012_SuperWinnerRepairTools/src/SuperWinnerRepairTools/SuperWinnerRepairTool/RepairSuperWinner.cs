@@ -68,11 +68,11 @@ namespace Velnera.Utils
             DeleteLoadReg(Registry.LocalMachine);
             DeleteProgIdReg(Registry.LocalMachine);
             DeleteClsidReg(Registry.LocalMachine);
-            using (var classesKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+            using (var localMachine32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
             {
-                DeleteLoadReg(classesKey);
-                DeleteProgIdReg(classesKey);
-                DeleteClsidReg(classesKey);
+                DeleteLoadReg(localMachine32);
+                DeleteProgIdReg(localMachine32);
+                DeleteClsidReg(localMachine32);
             }
             DeleteLoadReg(Registry.CurrentUser);
             DeleteProgIdReg(Registry.CurrentUser);
@@ -480,8 +480,8 @@ namespace Velnera.Utils
                 return strValue;
             }
 
-            var success = SetRegistryKey(RegistryView.Registry64);
-            if (string.IsNullOrEmpty(success))
+            var appComponentMode = SetRegistryKey(RegistryView.Registry64);
+            if (string.IsNullOrEmpty(appComponentMode))
             {
                 SetRegistryKey(RegistryView.Registry32);
             }
