@@ -148,21 +148,21 @@ namespace velnera.renmevik.ExcelReport.Common
         {
             try
             {
-                var temp = wb.Application.Workbooks.Open(generatedReportFileName,
+                var generatedWorkbook = wb.Application.Workbooks.Open(generatedReportFileName,
                             Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
                             Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
-                if (temp != null)
+                if (generatedWorkbook != null)
                 {
                     if (generatedSheetNames?.Count > 0)
                     {
-                        foreach (Worksheet item in temp.Worksheets)
+                        foreach (Worksheet item in generatedWorkbook.Worksheets)
                         {
                             List<Tuple<int, int, object>> vTuples;
                             if (generatedSheetNames.TryGetValue(item.Name, out vTuples))
                             {
                                 try
                                 {
-                                    RestoreFormulas(temp, item, false, 500);
+                                    RestoreFormulas(generatedWorkbook, item, false, 500);
                                     item.Application.ErrorCheckingOptions.NumberAsText = false;
                                     item.Application.ErrorCheckingOptions.InconsistentFormula = false;
                                     item.Application.ErrorCheckingOptions.OmittedCells = false;
@@ -175,14 +175,14 @@ namespace velnera.renmevik.ExcelReport.Common
                             }
                         }
                     }
-                    CopyAttachSheets(temp, attatchedFiles);
-                    temp.SaveAs(generatedReportFileName,
+                    CopyAttachSheets(generatedWorkbook, attatchedFiles);
+                    generatedWorkbook.SaveAs(generatedReportFileName,
                             Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, XlSaveAsAccessMode.xlNoChange,
                             Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
 
-                    if (temp.Sheets?.Count > 0)
+                    if (generatedWorkbook.Sheets?.Count > 0)
                     {
-                        Worksheet sheet = temp.Sheets[1] as Worksheet;
+                        Worksheet sheet = generatedWorkbook.Sheets[1] as Worksheet;
                         sheet?.Activate();
                         sheet?.Range["A1", Type.Missing].Select();
                     }
@@ -198,17 +198,17 @@ namespace velnera.renmevik.ExcelReport.Common
         {
             try
             {
-                var temp = wb.Application.Workbooks.Open(generatedReportFileName,
+                var generatedWorkbook = wb.Application.Workbooks.Open(generatedReportFileName,
                             Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
                             Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
-                if (temp != null)
+                if (generatedWorkbook != null)
                 {
 
-                    foreach (Worksheet item in temp.Worksheets)
+                    foreach (Worksheet item in generatedWorkbook.Worksheets)
                     {
                         try
                         {
-                            RestoreFormulas(temp, item, close, 500);
+                            RestoreFormulas(generatedWorkbook, item, close, 500);
                             item.Application.ErrorCheckingOptions.NumberAsText = false;
                             item.Application.ErrorCheckingOptions.InconsistentFormula = false;
                             item.Application.ErrorCheckingOptions.OmittedCells = false;
@@ -218,12 +218,12 @@ namespace velnera.renmevik.ExcelReport.Common
                             Log.Error(ex);
                         }
                     }
-                    temp.SaveAs(generatedReportFileName,
+                    generatedWorkbook.SaveAs(generatedReportFileName,
                         Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, XlSaveAsAccessMode.xlNoChange,
                         Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
                     if (close)
                     {
-                        temp.Close(Type.Missing, Type.Missing, Type.Missing);
+                        generatedWorkbook.Close(Type.Missing, Type.Missing, Type.Missing);
                     }
                 }
             }
@@ -288,14 +288,14 @@ namespace velnera.renmevik.ExcelReport.Common
         {
             try
             {
-                var temp = wb.Application.Workbooks.Open(generatedReportFileName,
+                var generatedWorkbook = wb.Application.Workbooks.Open(generatedReportFileName,
                               Type.Missing, false, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
                               Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
-                if (temp != null)
+                if (generatedWorkbook != null)
                 {
-                    if (temp.Sheets.Count > 0)
+                    if (generatedWorkbook.Sheets.Count > 0)
                     {
-                        Worksheet sheet = temp.Sheets[1] as Worksheet;
+                        Worksheet sheet = generatedWorkbook.Sheets[1] as Worksheet;
                         sheet?.Activate();
                         sheet?.Range["A1", Type.Missing].Select();
                     }
@@ -313,11 +313,11 @@ namespace velnera.renmevik.ExcelReport.Common
             {
                 try
                 {
-                    var temp = wb.Application.Workbooks.Open(generatedReportFileName,
+                    var generatedWorkbook = wb.Application.Workbooks.Open(generatedReportFileName,
                             Type.Missing, false, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
                             Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
-                    CopyAttachSheets(temp, attatchedFiles);
-                    temp?.Save();
+                    CopyAttachSheets(generatedWorkbook, attatchedFiles);
+                    generatedWorkbook?.Save();
                 }
                 catch (Exception exception)
                 {
@@ -585,7 +585,6 @@ namespace velnera.renmevik.ExcelReport.Common
         {
             if (updateFormats?.Count > 0)
             {
-                var b = sheet.UsedRange.Formula;
                 foreach (var updateValue in updateFormats)
                 {
                     try
