@@ -108,22 +108,22 @@ namespace Velnera.Utils
                 var agentPath = System.IO.Path.Combine(InstallPath, "velnera.base.BrowserSubprocess.exe");
                 var agentPath64 = System.IO.Path.Combine(InstallPath, "velnera.base.BrowserSubprocess64.exe");
                 var dwgAgentPath = System.IO.Path.Combine(InstallPath, "DwgGrillTool", "velnera.base.BrowserSubprocess.exe");
-                var flag = "HIGHDPIAWARE";
+                var highDpiFlag = "HIGHDPIAWARE";
                 if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >= 2)
                 {
-                    flag = "~ HIGHDPIAWARE";
+                    highDpiFlag = "~ HIGHDPIAWARE";
                 }
                 if (System.IO.File.Exists(agentPath))
                 {
-                    key.SetValue(agentPath, flag);
+                    key.SetValue(agentPath, highDpiFlag);
                 }
                 if (System.IO.File.Exists(agentPath64))
                 {
-                    key.SetValue(agentPath64, flag);
+                    key.SetValue(agentPath64, highDpiFlag);
                 }
                 if (System.IO.File.Exists(dwgAgentPath))
                 {
-                    key.SetValue(dwgAgentPath, flag);
+                    key.SetValue(dwgAgentPath, highDpiFlag);
                 }
                 key.Close();
                 key.Dispose();

@@ -228,14 +228,14 @@ namespace Velnera.Utils
                     //一旦获取不到32/64信息就直接退出
                     if (str.IndexOf("PE") >= 0)
                     {
-                        var temp = new StringBuilder("\0");
+                        var nulPadding = new StringBuilder("\0");
                         string line0 = "";
                         string line0_x64 = "";
 
                         for (int i = 0; i < 10; i++)
                         {
-                            line0 = "\0" + "PE" + temp + "L";
-                            line0_x64 = "\0" + "PE" + temp + "d";
+                            line0 = "\0" + "PE" + nulPadding + "L";
+                            line0_x64 = "\0" + "PE" + nulPadding + "d";
                             if (str.IndexOf(line0) >= 0)
                             {
                                 bit = "32";
@@ -246,7 +246,7 @@ namespace Velnera.Utils
                                 bit = "64";
                                 break;
                             }
-                            temp.Append("\0");
+                            nulPadding.Append("\0");
                         }
                     }
 
