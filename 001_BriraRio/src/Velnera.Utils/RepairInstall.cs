@@ -168,10 +168,10 @@ namespace Velnera.Utils
                     return;
                 }
 
-                FileVersionInfo newInfo = FileVersionInfo.GetVersionInfo(newPath);
-                FileVersionInfo oldInfo = FileVersionInfo.GetVersionInfo(strPath);
+                FileVersionInfo copyInfo = FileVersionInfo.GetVersionInfo(newPath);
+                FileVersionInfo sourceInfo = FileVersionInfo.GetVersionInfo(strPath);
 
-                if (newInfo.ProductVersion != oldInfo.ProductVersion)
+                if (copyInfo.ProductVersion != sourceInfo.ProductVersion)
                 {
                     File.Copy(strPath, newPath, true);
                 }
