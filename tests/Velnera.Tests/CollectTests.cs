@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using ValneRio;
 using ValneRio.Model;
@@ -197,6 +198,13 @@ namespace Velnera.Tests
         [Fact]
         public void SameStackTraceIsReportedOnceWithTheLogFromItsStartLine()
         {
+            // Mono 的同步 HttpWebRequest 要等线程池，线程池按 CPU 数起步、增长缓慢：整套测试并行时，同时发出的 22 次上报会超过 10 秒超时。
+            // Mono 的线程池要在任务完成时才用上新的下限，所以先让它完成一阵小任务
+            ThreadPool.SetMinThreads(64, 64);
+            for (var warm = Stopwatch.StartNew(); warm.ElapsedMilliseconds < 500;)
+            {
+                Task.Run(() => Thread.Sleep(1)).Wait();
+            }
             using (var service = new CollectService())
             using (var box = new Sandbox())
             {
