@@ -32,7 +32,7 @@ namespace Velnera.Tests
             {
                 File.WriteAllText(Path.Combine(box.App, file), "x");
             }
-            File.WriteAllText(Path.Combine(box.App, "ProjectFeeXml/FormulaGroup.xml"), "<FormulaGroups><FormulaGroup Name=\"a\" Guid=\"1\" /></FormulaGroups>");
+            File.WriteAllText(Path.Combine(box.App, "ProjectFeeXml/FormulaGroup.xml"), "<FormulaGroups><!-- 分组 --><FormulaGroup Name=\"a\" Guid=\"1\" /></FormulaGroups>");
             return box;
         }
 
@@ -111,7 +111,8 @@ namespace Velnera.Tests
         [InlineData(Tool012)]
         public void InstallExWinnerTrustsTheFolderAndOpensTheXllOfExcelsBitness(string tool)
         {
-            using (var box = ExWinnerApp(tool))
+            // 另有一个卸载后留下的空 InstallRoot 键
+            using (var box = ExWinnerApp(tool).Seed(@"HKLM\SOFTWARE\Microsoft\Office\15.0\Excel\InstallRoot"))
             {
                 RunTool(box, tool);
 
@@ -178,6 +179,7 @@ namespace Velnera.Tests
                 var run = RunTool(box, tool);
 
                 Assert.Contains("无法检测出当前是需修复的软件类别!", run.Item2);
+                Assert.DoesNotContain("修复完成", run.Item2);
                 Assert.Equal(0, run.Item1);
                 Assert.False(Directory.Exists(Path.Combine(box.Home, ".mono")));
                 Assert.Empty(Directory.GetDirectories(box.Machine));

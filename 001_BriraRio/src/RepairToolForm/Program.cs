@@ -14,8 +14,7 @@ namespace SuperWinnerRepairTool
         {
             if (args == null || args.Length == 0)
             {
-                Velnera.Utils.InstallUtils.Install();
-                Console.WriteLine("\n缓存清理完成...\n\n加载项修复完成...\n\n请关闭所有WPS窗口，重新启动SuperWinner再试！");
+                Console.WriteLine(Velnera.Utils.InstallUtils.Install() ? "\n缓存清理完成...\n\n加载项修复完成...\n\n请关闭所有WPS窗口，重新启动SuperWinner再试！" : "\n加载项修复失败！");
                 Console.ReadKey(true);
                 return;
             }

@@ -170,7 +170,7 @@ namespace Velnera.Utils
 
                         /*查询一下是否有Excel的安装根注册表根键*/
                         RegistryKey regInfo = officeKey.OpenSubKey(officeVersionKey + "\\Excel\\InstallRoot", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
-                        if (regInfo != null)
+                        if (regInfo != null && regInfo.ValueCount > 0)
                         {
                             /*获取用户安装的excel的安装路径*/
                             string excelPath = regInfo.GetValue(regInfo.GetValueNames()[0]).ToString();
@@ -186,10 +186,10 @@ namespace Velnera.Utils
                                     this._listExcelInfo.Add(GetExcelInfo(officeKey, officeVersionKey, excelPath));
                                 }
                             }
-
-                            regInfo.Close();
-                            regInfo.Dispose();
                         }
+
+                        regInfo?.Close();
+                        regInfo?.Dispose();
                     }
 
                     officeKey.Close();
@@ -231,10 +231,10 @@ namespace Velnera.Utils
                     {
                         excelInfo.Bitness = "64";
                     }
-
-                    outlookKey.Close();
-                    outlookKey.Dispose();
                 }
+
+                outlookKey?.Close();
+                outlookKey?.Dispose();
             }
 
             if (string.IsNullOrEmpty(excelInfo.Bitness))
@@ -444,7 +444,9 @@ namespace Velnera.Utils
                     locationValues = new List<string>(excelRegKey.GetSubKeyNames());
                     foreach (string location in locationValues.FindAll(loc => loc.ToLower().StartsWith("location") && int.TryParse(loc.ToLower().Replace("location", ""), out int _)))
                     {
-                        object path = excelRegKey.OpenSubKey(location, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey)?.GetValue("Path");
+                        RegistryKey locationKey = excelRegKey.OpenSubKey(location, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+                        object path = locationKey?.GetValue("Path");
+                        locationKey?.Close();
 
                         if (path != null && installPath.ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar) == path.ToString().Trim().ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar))
                         {
@@ -473,9 +475,10 @@ namespace Velnera.Utils
 
                     locationRoot.Close();
                     locationRoot.Dispose();
-                    excelRegKey.Close();
-                    excelRegKey.Dispose();
                 }
+
+                excelRegKey?.Close();
+                excelRegKey?.Dispose();
 
             }
             catch (Exception ex)
@@ -530,11 +533,11 @@ namespace Velnera.Utils
                     string onlineFlag = GetOpenName(optionsValues);
 
                     optionsKey.SetValue(onlineFlag, $"/R \"{xllPath}\"");
-
-                    /*收尾工作*/
-                    optionsKey.Close();
-                    optionsKey.Dispose();
                 }
+
+                /*收尾工作*/
+                optionsKey?.Close();
+                optionsKey?.Dispose();
             }
             catch (Exception ex)
             {

@@ -212,7 +212,7 @@ namespace Velnera.Utils
                 string dwgGrillToolPath = Path.Combine(InstallPath, "DwgGrillTool", "velnera.base.BrowserSubprocess.exe");
 
                 string highDpiFlag = "HIGHDPIAWARE";
-                if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >= 2)
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version >= new Version(6, 2))
                 {
                     highDpiFlag = "~ HIGHDPIAWARE";
                 }
@@ -319,6 +319,7 @@ namespace Velnera.Utils
                 }
                 else if (rKey.GetValue("Extension") == null || rKey.GetValue("Extension").ToString().ToLower() != ".dwg")
                 {
+                    rKey.Close();
                     rKey = Registry.ClassesRoot.OpenSubKey(objectName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.WriteKey);
 
                     rKey.SetValue("Extension", ".dwg");
@@ -393,6 +394,8 @@ namespace Velnera.Utils
                     key.SetValue("INSTALLPATH", writeInstallPath);
                 }
 
+                key.Close();
+                velneRa.Close();
                 software.Close();
                 software.Dispose();
             }
@@ -437,6 +440,7 @@ namespace Velnera.Utils
                 if (velneRa != null)
                 {
                     velneRa.DeleteSubKeyTree(keyName, false);
+                    velneRa.Close();
                 }
 
                 software.Close();
@@ -617,7 +621,7 @@ namespace Velnera.Utils
                 xmlDoc.Load(path);
                 XmlNode root = xmlDoc.SelectSingleNode("FormulaGroups");
 
-                foreach (XmlElement node in root.ChildNodes)
+                foreach (XmlElement node in root.SelectNodes("*"))
                 {
                     if (node.HasAttribute("Guid") && node.GetAttribute("Guid") == "232cc66d-f0b4-4cb6-94e8-ab89f93dfc46")
                     {

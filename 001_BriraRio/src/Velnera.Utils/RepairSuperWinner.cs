@@ -176,22 +176,33 @@ namespace Velnera.Utils
 
         private static readonly ILog _log = LogManager.GetLogger(typeof(RepairSuperWinner));
 
+        /// <summary>
+        /// 在父键下创建（或打开）子键，并关闭父键
+        /// </summary>
+        private static RegistryKey CreateSubKeyAndClose(RegistryKey parent, string subKey)
+        {
+            using (parent)
+            {
+                return parent.CreateSubKey(subKey);
+            }
+        }
+
         private void WriteLoadReg(RegistryKey root)
         {
             try
             {
                 var hkeyComIntro = root.OpenSubKey("SOFTWARE\\Microsoft", true);
-                hkeyComIntro = hkeyComIntro.CreateSubKey("Office");
+                hkeyComIntro = CreateSubKeyAndClose(hkeyComIntro, "Office");
                 if (hkeyComIntro == null)
                 {
                     return;
                 }
-                hkeyComIntro = hkeyComIntro.CreateSubKey("Excel");
+                hkeyComIntro = CreateSubKeyAndClose(hkeyComIntro, "Excel");
                 if (hkeyComIntro == null)
                 {
                     return;
                 }
-                hkeyComIntro = hkeyComIntro.CreateSubKey("Addins");
+                hkeyComIntro = CreateSubKeyAndClose(hkeyComIntro, "Addins");
                 if (hkeyComIntro == null)
                 {
                     return;
@@ -249,22 +260,22 @@ namespace Velnera.Utils
             try
             {
                 var hkeyComIntro = root.OpenSubKey("SOFTWARE", true);
-                hkeyComIntro = hkeyComIntro.CreateSubKey("Kingsoft");
+                hkeyComIntro = CreateSubKeyAndClose(hkeyComIntro, "Kingsoft");
                 if (hkeyComIntro == null)
                 {
                     return;
                 }
-                hkeyComIntro = hkeyComIntro.CreateSubKey("Office");
+                hkeyComIntro = CreateSubKeyAndClose(hkeyComIntro, "Office");
                 if (hkeyComIntro == null)
                 {
                     return;
                 }
-                hkeyComIntro = hkeyComIntro.CreateSubKey("ET");
+                hkeyComIntro = CreateSubKeyAndClose(hkeyComIntro, "ET");
                 if (hkeyComIntro == null)
                 {
                     return;
                 }
-                hkeyComIntro = hkeyComIntro.CreateSubKey("AddinsWL");
+                hkeyComIntro = CreateSubKeyAndClose(hkeyComIntro, "AddinsWL");
                 if (hkeyComIntro == null)
                 {
                     return;
@@ -395,7 +406,7 @@ namespace Velnera.Utils
                 {
                     var reg = Registry.ClassesRoot.CreateSubKey(classInfo.ProgId);
                     reg.SetValue("", classInfo.ClassName);
-                    reg = reg.CreateSubKey("CLSID");
+                    reg = CreateSubKeyAndClose(reg, "CLSID");
                     if (reg == null)
                     {
                         continue;
@@ -579,8 +590,9 @@ namespace Velnera.Utils
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    _log.Error(ex);
                 }
 
                 return returnValue;

@@ -109,7 +109,7 @@ namespace Velnera.Utils
                 var agentPath64 = System.IO.Path.Combine(InstallPath, "velnera.base.BrowserSubprocess64.exe");
                 var dwgAgentPath = System.IO.Path.Combine(InstallPath, "DwgGrillTool", "velnera.base.BrowserSubprocess.exe");
                 var highDpiFlag = "HIGHDPIAWARE";
-                if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >= 2)
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version >= new Version(6, 2))
                 {
                     highDpiFlag = "~ HIGHDPIAWARE";
                 }
@@ -196,6 +196,7 @@ namespace Velnera.Utils
                 }
                 else if (key.GetValue("Extension") == null || key.GetValue("Extension").ToString().ToLower() != ".dwg")
                 {
+                    key.Close();
                     key = Registry.ClassesRoot.OpenSubKey(subPath, RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.WriteKey);
                     key.SetValue("Extension", ".dwg");
                 }
@@ -255,6 +256,8 @@ namespace Velnera.Utils
                     key.SetValue("Description", description);
                     key.SetValue("INSTALLPATH", installPath);
                 }
+                key.Close();
+                velneRa.Close();
                 software.Close();
                 software.Dispose();
             }
@@ -287,6 +290,7 @@ namespace Velnera.Utils
                 if (velneRa != null)
                 {
                     velneRa.DeleteSubKeyTree(keyName, false);
+                    velneRa.Close();
                 }
                 software.Close();
                 software.Dispose();
@@ -422,7 +426,7 @@ namespace Velnera.Utils
                 xmlDoc.Load(formulaGroupPath);
                 var xmlNode = xmlDoc.SelectSingleNode("FormulaGroups");
                 //检查是否存在
-                foreach (System.Xml.XmlElement item in xmlNode.ChildNodes)
+                foreach (System.Xml.XmlElement item in xmlNode.SelectNodes("*"))
                 {
                     if (item.HasAttribute("Guid") && item.GetAttribute("Guid") == "232cc66d-f0b4-4cb6-94e8-ab89f93dfc46")
                     {

@@ -137,7 +137,7 @@ namespace Velnera.Utils
                 if (double.TryParse(sSubItem, out iSubItem) && iSubItem >= 12)
                 {
                     RegistryKey excelInstallRootKey = officeKey.OpenSubKey(sSubItem + @"\Excel\InstallRoot", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
-                    if (excelInstallRootKey != null)
+                    if (excelInstallRootKey != null && excelInstallRootKey.ValueCount > 0)
                     {
                         string excelPath = excelInstallRootKey.GetValue(excelInstallRootKey.GetValueNames()[0]).ToString();
                         //2010 VSTO OR 2007 VSTO
@@ -150,9 +150,9 @@ namespace Velnera.Utils
                         {
                             _listExcelInfo.Add(GetExcelInfo(officeKey, sSubItem, excelPath));
                         }
-                        excelInstallRootKey.Close();
-                        excelInstallRootKey.Dispose();
                     }
+                    excelInstallRootKey?.Close();
+                    excelInstallRootKey?.Dispose();
                 }
             }
 
@@ -189,9 +189,9 @@ namespace Velnera.Utils
                     {
                         info.Bitness = "64";
                     }
-                    outlookKey.Close();
-                    outlookKey.Dispose();
                 }
+                outlookKey?.Close();
+                outlookKey?.Dispose();
             }
 
             if (string.IsNullOrEmpty(info.Bitness))
@@ -394,7 +394,9 @@ namespace Velnera.Utils
 
                     foreach (string loc in locations)
                     {
-                        object pathValue = rootKey.OpenSubKey(loc, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey).GetValue("Path");
+                        RegistryKey locKey = rootKey.OpenSubKey(loc, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+                        object pathValue = locKey?.GetValue("Path");
+                        locKey?.Close();
                         if (pathValue != null)
                         {
                             if (xllDir.ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar) ==
@@ -426,9 +428,9 @@ namespace Velnera.Utils
 
                     locationKey.Close();
                     locationKey.Dispose();
-                    rootKey.Close();
-                    rootKey.Dispose();
                 }
+                rootKey?.Close();
+                rootKey?.Dispose();
             }
             catch (Exception ex)
             {
@@ -489,10 +491,9 @@ namespace Velnera.Utils
                 {
                     string valueOpen = GetOpenName(valueOptionNames);
                     rootKey.SetValue(valueOpen, "/R \"" + xllPath + "\"");
-
-                    rootKey.Close();
-                    rootKey.Dispose();
                 }
+                rootKey?.Close();
+                rootKey?.Dispose();
             }
             catch (Exception ex)
             {

@@ -14,8 +14,7 @@ namespace SuperWinnerRepairTool
             if (args == null || args.Length == 0)
             {
                 Console.WriteLine("......");
-                InstallUtils.Install();
-                Console.WriteLine("修复完成，请重新打开WPS表格启动SuperWinner！");
+                Console.WriteLine(InstallUtils.Install() ? "修复完成，请重新打开WPS表格启动SuperWinner！" : "修复失败！");
                 Console.ReadKey(true);
             }
             else

@@ -16,7 +16,10 @@ namespace Velnera.Utils
             var registryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);
             if (!string.IsNullOrEmpty(keyPath))
             {
-                return registryKey.OpenSubKey(keyPath);
+                using (registryKey)
+                {
+                    return registryKey.OpenSubKey(keyPath);
+                }
             }
             return registryKey;
         }
@@ -25,7 +28,7 @@ namespace Velnera.Utils
         {
             using (var regKey = GetRegistryKey(keyPath))
             {
-                return regKey.GetValue(keyName);
+                return regKey?.GetValue(keyName);
             }
         }
 

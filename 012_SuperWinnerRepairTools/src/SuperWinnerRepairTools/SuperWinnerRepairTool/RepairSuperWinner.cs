@@ -94,7 +94,7 @@ namespace Velnera.Utils
                 var classKey = classesKey.CreateSubKey(_progId);
                 if (classKey == null)
                     return;
-                classKey = classKey.CreateSubKey("CLSID");
+                classKey = CreateSubKeyAndClose(classKey, "CLSID");
                 if (classKey == null)
                     return;
                 classKey.SetValue("", _classId);
@@ -103,7 +103,7 @@ namespace Velnera.Utils
                 if (classKey2 == null)
                     return;
 
-                classKey2 = classKey2.CreateSubKey("CLSID");
+                classKey2 = CreateSubKeyAndClose(classKey2, "CLSID");
                 if (classKey2 == null)
                     return;
                 classKey2.SetValue("", _classId2);
@@ -166,6 +166,16 @@ namespace Velnera.Utils
             }
         }
         /// <summary>
+        /// 在父键下创建（或打开）子键，并关闭父键
+        /// </summary>
+        private static RegistryKey CreateSubKeyAndClose(RegistryKey parent, string subKey)
+        {
+            using (parent)
+            {
+                return parent.CreateSubKey(subKey);
+            }
+        }
+        /// <summary>
         /// 写入加载参数
         /// </summary>
         /// <param name="root"></param>
@@ -174,13 +184,13 @@ namespace Velnera.Utils
             try
             {
                 var loadTypeKey = root.OpenSubKey("SOFTWARE\\Microsoft", true);
-                loadTypeKey = loadTypeKey.CreateSubKey("Office");
+                loadTypeKey = CreateSubKeyAndClose(loadTypeKey, "Office");
                 if (loadTypeKey == null)
                     return;
-                loadTypeKey = loadTypeKey.CreateSubKey("Excel");
+                loadTypeKey = CreateSubKeyAndClose(loadTypeKey, "Excel");
                 if (loadTypeKey == null)
                     return;
-                loadTypeKey = loadTypeKey.CreateSubKey("Addins");
+                loadTypeKey = CreateSubKeyAndClose(loadTypeKey, "Addins");
                 if (loadTypeKey == null)
                     return;
                 var addinKey = loadTypeKey.CreateSubKey(_progId);
@@ -474,8 +484,9 @@ namespace Velnera.Utils
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    _log.Error(ex);
                 }
                 return strValue;
             }
