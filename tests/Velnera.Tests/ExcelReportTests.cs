@@ -55,6 +55,7 @@ namespace Velnera.Tests
         [InlineData("100010000", "壹亿零壹万元整")]
         [InlineData("120000005", "壹亿贰仟万零伍元整")]
         [InlineData("-5.2", "负伍元贰角")]
+        [InlineData("9.995", "壹拾元整")]
         public void WritesAmountsInCapitals(string amount, string expected)
         {
             Assert.Equal(expected, MoneyToChinese.ToChineseUpper(decimal.Parse(amount, System.Globalization.CultureInfo.InvariantCulture)));
@@ -211,8 +212,9 @@ namespace Velnera.Tests
             Assert.Equal("Devices", sheet.FindCurrentItemMatrixNoData("Devices").Name);
 
             sheet.UpdateTableMatrix("ProjectInfo", 3, 0);
-            sheet.UpdateTableMatrix("Devices", 2, 1);
+            var devices = sheet.UpdateTableMatrix("Devices", 2, 1);
 
+            Assert.Same(devices, sheet.FindCurrentItem("Devices"));
             Assert.Equal(2, sheet.FindCurrentItem("Devices").IncreasedRow);
             Assert.Equal("Devices", sheet.FindCurrentItemMatrix("Devices").Name);
             Assert.Equal(Tuple.Create(3, 0), sheet.GetOffset("Devices"));
@@ -271,6 +273,9 @@ namespace Velnera.Tests
             var details = new List<Dictionary<string, string>> { new Dictionary<string, string> { { "source", "Details" } } };
 
             Assert.True(TemplateHelper.CopyElementsToTargetFile(_template, "Table", details, "Sheet", target));
+            // 源文件不存在、目标里没有父元素：没有拷贝，不报成功
+            Assert.False(TemplateHelper.CopyElementsToTargetFile(Path.Combine(_folder, "missing.myxml"), "Table", details, "Sheet", target));
+            Assert.False(TemplateHelper.CopyElementsToTargetFile(_template, "Table", details, "Sheets2", target));
             Assert.Equal("Details", TemplateHelper.GetElementByAttributeValue(target, "Sheet", "name", "新").FirstChild.Attributes["source"].Value);
 
             var sheet = new List<Dictionary<string, string>> { new Dictionary<string, string> { { "name", "新" } } };

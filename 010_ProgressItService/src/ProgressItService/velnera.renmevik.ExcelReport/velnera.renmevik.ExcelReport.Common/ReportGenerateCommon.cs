@@ -246,7 +246,7 @@ namespace velnera.renmevik.ExcelReport.Common
                     {
                         int colEnd = Math.Min(col + inc, maxCol);
                         var range = sheet.Range[sheet.Cells[row, col], sheet.Cells[rowEnd, colEnd]];
-                        object[,] formulas = range.Formula as object[,];
+                        object formulas = range.Formula;
                         workbook.Application.Calculation = XlCalculation.xlCalculationAutomatic;
                         range.Formula = formulas;
                         if (close)
@@ -432,6 +432,9 @@ namespace velnera.renmevik.ExcelReport.Common
                 {
 
                     Log.Error(exception);
+                    Marshal.ReleaseComObject(excelTem);
+                    Marshal.ReleaseComObject(thisWorkbook);
+                    return false;
                 }
                 Marshal.ReleaseComObject(excelTem);
                 Marshal.ReleaseComObject(thisWorkbook);

@@ -434,6 +434,10 @@ namespace velnera.renmevik.ExcelReport.Common
                             }
                         }
                     }
+                    else
+                    {
+                        return false;
+                    }
                     targetXmlDoc.Save(targetFile);
                 }
                 return true;
@@ -481,6 +485,7 @@ namespace velnera.renmevik.ExcelReport.Common
             catch (Exception e)
             {
                 Log.Error(e);
+                throw;
             }
 
             return new List<XmlElement>();

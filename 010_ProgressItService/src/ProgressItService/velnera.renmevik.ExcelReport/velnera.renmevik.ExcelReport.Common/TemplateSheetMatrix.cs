@@ -160,7 +160,7 @@ namespace velnera.renmevik.ExcelReport.Common
                 ReplaceItem(find);
             }
 
-            return null;
+            return find;
 
         }
 

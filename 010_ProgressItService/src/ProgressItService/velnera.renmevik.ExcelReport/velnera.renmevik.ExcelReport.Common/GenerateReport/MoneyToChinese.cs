@@ -14,6 +14,7 @@ namespace velnera.renmevik.ExcelReport.Common
         // 转换入口函数
         public static string ToChineseUpper(decimal money)
         {
+            money = decimal.Round(money, 2, System.MidpointRounding.AwayFromZero); // 四舍五入到分
             if (money == 0)
                 return "零元整";
 
