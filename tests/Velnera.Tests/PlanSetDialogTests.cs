@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -275,7 +276,7 @@ namespace Velnera.Tests
         }
 
         [Fact]
-        public void UnreachableServiceAnswersNo()
+        public void UnreachableServiceIsAnErrorForTheBomAndNoForTheFile()
         {
             string url;
             using (var service = new DhubService())
@@ -285,7 +286,8 @@ namespace Velnera.Tests
             SsoCommonDefine.DhubAPI = url + "/api/";
             SsoDataLayer.m_Ticket = "t1";
 
-            Assert.False(DataLayerDhub.IsMyTemplateBomExist("tree-1"));
+            // 查询失败不能当作"没有 BOM"：对话框的 InsertBom 因此不会去覆盖
+            Assert.Throws<WebException>(() => DataLayerDhub.IsMyTemplateBomExist("tree-1"));
             Assert.False(DataLayerDhub.IsMyTemplateFileExist("tree-2"));
         }
     }

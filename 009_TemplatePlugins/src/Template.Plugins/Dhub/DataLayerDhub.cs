@@ -41,6 +41,7 @@ namespace Velnera.Dhub.Template
             catch (Exception err)
             {
                 log.Error(err);
+                throw;
             }
 
             return false;

@@ -1,9 +1,7 @@
-using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Net;
 using System.Text;
-using log4net;
 
 namespace velnera.common.Utility
 {
@@ -12,10 +10,8 @@ namespace velnera.common.Utility
     /// </summary>
     public static class HttpHelper
     {
-        private static readonly ILog log = LogManager.GetLogger(typeof(HttpHelper));
-
         /// <summary>
-        /// POST 表单，把应答读为整数；调用或解析失败时返回默认值
+        /// POST 表单，把应答读为整数；应答不能解析时返回默认值，调用失败时抛出异常
         /// </summary>
         public static int PostResponseInt(string url, Dictionary<string, string> form, int defaultValue)
         {
@@ -24,7 +20,7 @@ namespace velnera.common.Utility
         }
 
         /// <summary>
-        /// POST 表单，把应答读为布尔值；调用或解析失败时返回默认值
+        /// POST 表单，把应答读为布尔值；应答不能解析时返回默认值，调用失败时抛出异常
         /// </summary>
         public static bool PostResponseBool(string url, Dictionary<string, string> form, bool defaultValue)
         {
@@ -34,22 +30,14 @@ namespace velnera.common.Utility
 
         private static string Post(string url, Dictionary<string, string> form)
         {
-            try
+            var values = new NameValueCollection();
+            foreach (var pair in form)
             {
-                var values = new NameValueCollection();
-                foreach (var pair in form)
-                {
-                    values.Add(pair.Key, pair.Value);
-                }
-                using (var client = new WebClient())
-                {
-                    return Encoding.UTF8.GetString(client.UploadValues(url, "POST", values)).Trim();
-                }
+                values.Add(pair.Key, pair.Value);
             }
-            catch (Exception ex)
+            using (var client = new WebClient())
             {
-                log.Error(ex);
-                return null;
+                return Encoding.UTF8.GetString(client.UploadValues(url, "POST", values)).Trim();
             }
         }
     }
