@@ -94,7 +94,11 @@ namespace Updater
                 {
                     if (process.ProcessName.ToLower() == "excel")
                     {
-                        process.Kill();
+                        try
+                        {
+                            process.Kill();
+                        }
+                        catch { }
                     }
                 }
             }
@@ -116,6 +120,7 @@ namespace Updater
                 {
                     proxyStr = registry.GetValue("ProxyServer").ToString();
                 }
+                registry.Close();
             }
             catch { }
             return proxyStr;
