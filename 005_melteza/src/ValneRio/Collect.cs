@@ -418,7 +418,8 @@ namespace ValneRio
             }
             catch
             {
-                //ignored
+                //监视进程已结束
+                _monitorPid = 0;
             }
         }
     }

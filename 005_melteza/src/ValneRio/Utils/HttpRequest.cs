@@ -76,13 +76,15 @@ namespace ValneRio.Utils
                 var req = (HttpWebRequest)WebRequest.Create(url);
                 req.Method = "GET";
                 req.Timeout = _timeout;
-                var httpResponse = (HttpWebResponse)req.GetResponse();
-                var reader = new StreamReader(httpResponse.GetResponseStream(), Encoding.UTF8);
-                string body = reader.ReadToEnd();
+                using (var httpResponse = (HttpWebResponse)req.GetResponse())
+                {
+                    var reader = new StreamReader(httpResponse.GetResponseStream(), Encoding.UTF8);
+                    string body = reader.ReadToEnd();
 
-                httpResponse.Close();
-                responseInfo.status_code = (int)httpResponse.StatusCode;
-                responseInfo.result = JsonConvert.DeserializeObject(body);
+                    httpResponse.Close();
+                    responseInfo.status_code = (int)httpResponse.StatusCode;
+                    responseInfo.result = JsonConvert.DeserializeObject(body);
+                }
             }
             catch (Exception e)
             {
@@ -126,13 +128,15 @@ namespace ValneRio.Utils
                 reqstream.Write(buf, 0, buf.Length);
                 reqstream.Close();
 
-                var httpResponse = (HttpWebResponse)req.GetResponse();
-                var reader = new StreamReader(httpResponse.GetResponseStream(), Encoding.UTF8);
-                string body = reader.ReadToEnd();
-                httpResponse.Close();
+                using (var httpResponse = (HttpWebResponse)req.GetResponse())
+                {
+                    var reader = new StreamReader(httpResponse.GetResponseStream(), Encoding.UTF8);
+                    string body = reader.ReadToEnd();
+                    httpResponse.Close();
 
-                responseInfo.status_code = (int)httpResponse.StatusCode;
-                responseInfo.result = JsonConvert.DeserializeObject(body);
+                    responseInfo.status_code = (int)httpResponse.StatusCode;
+                    responseInfo.result = JsonConvert.DeserializeObject(body);
+                }
             }
             catch (Exception e)
             {
