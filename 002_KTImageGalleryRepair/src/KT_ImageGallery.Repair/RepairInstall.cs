@@ -125,6 +125,7 @@ namespace Velnera.Utils
                 }
                 else if (mimeKey.GetValue("Extension") == null || mimeKey.GetValue("Extension").ToString().ToLower() != ".dwg")
                 {
+                    mimeKey.Close();
                     mimeKey = Registry.ClassesRoot.OpenSubKey(regPath, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.WriteKey);
                     mimeKey.SetValue("Extension", ".dwg");
                 }
@@ -197,6 +198,8 @@ namespace Velnera.Utils
                     key.SetValue("INSTALLPATH", installPath);
                 }
 
+                key.Close();
+                velneRaKey.Close();
                 softwareKey.Close();
 
                 softwareKey.Dispose();
@@ -235,6 +238,7 @@ namespace Velnera.Utils
                 if (velneRaKey != null)
                 {
                     velneRaKey.DeleteSubKeyTree(keyName, false);
+                    velneRaKey.Close();
                 }
 
                 softwareKey.Close();
