@@ -82,6 +82,8 @@ namespace Velnera.Base.WebView
             {
                 if (Environment.Is64BitOperatingSystem)
                 {
+                    regKey?.Close();
+                    localKey.Close();
                     localKey = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry64);
                     regKey = localKey.OpenSubKey(strRegLocationKey);
                     if ((regKey != null) && (regKey.GetValue("INSTALLPATH") != null) && (regKey.GetValue("INSTALLPATH").ToString().Trim() != ""))
@@ -92,6 +94,7 @@ namespace Velnera.Base.WebView
             {
                 strInstallLocation = regKey.GetValue("INSTALLPATH").ToString().Trim();
             }
+            regKey?.Close();
             localKey.Close();
             return strInstallLocation;
         }
