@@ -276,7 +276,7 @@ namespace Velnera.Tests
         }
 
         [Fact]
-        public void UnreachableServiceIsAnErrorForTheBomAndNoForTheFile()
+        public void UnreachableServiceIsAnErrorAndNotANo()
         {
             string url;
             using (var service = new DhubService())
@@ -286,9 +286,9 @@ namespace Velnera.Tests
             SsoCommonDefine.DhubAPI = url + "/api/";
             SsoDataLayer.m_Ticket = "t1";
 
-            // 查询失败不能当作"没有 BOM"：对话框的 InsertBom 因此不会去覆盖
+            // 查询失败不能当作"不存在"：对话框因此按已存在处理，InsertBom 不会去覆盖
             Assert.Throws<WebException>(() => DataLayerDhub.IsMyTemplateBomExist("tree-1"));
-            Assert.False(DataLayerDhub.IsMyTemplateFileExist("tree-2"));
+            Assert.Throws<WebException>(() => DataLayerDhub.IsMyTemplateFileExist("tree-2"));
         }
     }
 }

@@ -79,6 +79,7 @@ namespace Velnera.Dhub.Template
             catch (Exception err)
             {
                 log.Error(err);
+                throw;
             }
 
             return false;
