@@ -43,8 +43,6 @@ namespace Velnera.Dhub.Template
                 log.Error(err);
                 throw;
             }
-
-            return false;
         }
 
         /// <summary>
@@ -81,8 +79,6 @@ namespace Velnera.Dhub.Template
                 log.Error(err);
                 throw;
             }
-
-            return false;
         }
     }
 }

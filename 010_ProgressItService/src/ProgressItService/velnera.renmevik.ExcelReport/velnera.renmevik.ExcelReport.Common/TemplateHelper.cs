@@ -487,8 +487,6 @@ namespace velnera.renmevik.ExcelReport.Common
                 Log.Error(e);
                 throw;
             }
-
-            return new List<XmlElement>();
         }
 
         /// <summary>
